@@ -871,11 +871,11 @@ internal class SprotiAI : BaseAI
             m_faceThought = thought;
             m_treeThought = thought != "" && Planting.IsTreeThought(thought);
         }
-        m_face.Set(m_nview.GetZDO().GetBool(TreeLostKey, false) ? SprotiFace.Expression.Sad
-            : alarmed ? SprotiFace.Expression.Alarmed
-            : inside || m_treeThought ? SprotiFace.Expression.Happy
-            : thought == "?" ? SprotiFace.Expression.Sad
-            : SprotiFace.Expression.Neutral);
+        m_face.Set(m_nview.GetZDO().GetBool(TreeLostKey, false) ? SprotiFace.Expression.Judging
+            : alarmed ? SprotiFace.Expression.Fleeing
+            : inside || m_treeThought ? SprotiFace.Expression.Idling
+            : thought == "?" ? SprotiFace.Expression.Judging
+            : SprotiFace.Expression.Working);
         UpdateLookAt();
         // inside the tree the body has no collider and, for the owner, is held in place
         m_character.m_collider.enabled = !inside;

@@ -151,7 +151,7 @@ internal static class NurseryLimit
 
 	private static void Ask(long creator, bool force = false)
 	{
-		if (!ZRoutedRpc.instance)
+		if (ZRoutedRpc.instance == null)
 		{
 			return;
 		}
