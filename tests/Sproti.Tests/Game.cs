@@ -7,6 +7,7 @@ using BepInEx.Logging;
 using SprotiExample;
 using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 // The game is one world of singletons: the tests take turns in it.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -49,6 +50,40 @@ namespace Sproti.Tests
             Player.transform.position = site;
             Host.Frames(2);
             return site;
+        }
+
+        public static ItemDrop.ItemData Give(string item, int amount, int quality = 1)
+            => Player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), amount, quality);
+
+        // Takes the tool in hand, as the player equips it from the inventory.
+        public static void Hold(string tool)
+        {
+            var item = Player.GetInventory().GetAllItems().Find(i => i.m_dropPrefab && i.m_dropPrefab.name == tool) ?? Give(tool, 1);
+            Player.EquipItem(item);
+        }
+
+        // Selects a piece of the hammer's table and aims the camera at the spot, as a player picks and points.
+        public static void Aim(string piece, Vector3 at)
+        {
+            Hold("Hammer");
+            Assert.True(Player.SetSelectedPiece(ZNetScene.instance.GetPrefab(piece).GetComponent<Piece>()), piece + " not selectable");
+            GameCamera.instance.Aim(at);
+            Player.UpdatePlacementGhost(false);
+        }
+
+        // Builds the tree the way a player does: learned, its costs and a workbench at hand, placed with the hammer.
+        public static SprotiTree PlaceTree(Vector3 at)
+        {
+            RecipeUnlock.Learn(Player);
+            Object.Instantiate(ZNetScene.instance.GetPrefab("piece_workbench"), Player.transform.position + new Vector3(-3f, 0f, -3f), Quaternion.identity);
+            Give("ElderBark", 25);
+            Give("FineWood", 10);
+            Give("Acorn", 1);
+            Give("Bronze", 2);
+            Aim("Sproti_Tree", at);
+            Assert.True(Player.TryPlacePiece(Player.GetSelectedPiece()), "tree not placed: " + Player.m_placementStatus);
+            Frames(2);
+            return SprotiTree.FindAt(at);
         }
 
         public static void Frames(int count, float deltaTime = Host.FrameTime) => Host.Frames(count, deltaTime);
