@@ -1,14 +1,7 @@
-// Stand-in for Jotunn.Extensions: src imports the namespace without calling into it; this is Jotunn's most used extension.
-using UnityEngine;
-
+// Stand-in for Jotunn.Extensions: src imports the namespace but calls none of its extensions, so it only has to exist.
 namespace Jotunn.Extensions
 {
     public static class GameObjectExtensions
     {
-        public static T GetOrAddComponent<T>(this GameObject gameObject) where T : Component
-        {
-            T component = gameObject.GetComponent<T>();
-            return component ? component : gameObject.AddComponent<T>();
-        }
     }
 }

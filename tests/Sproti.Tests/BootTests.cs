@@ -38,7 +38,7 @@ namespace Sproti.Tests
             });
             Assert.True(applied >= patches, $"{applied} patched of {patches}");
             Assert.Equal("Sproti's Tree", Localization.instance.Localize("$piece_sproti_tree"));
-            Assert.Empty(Game.Problems);
+            Assert.Empty(Game.BootProblems);
         }
 
         [Fact]

@@ -22,6 +22,9 @@ namespace Sproti.Tests
         // Warnings and errors logged since the boot began.
         public static readonly List<string> Problems = new List<string>();
 
+        // Those logged while the game booted.
+        public static List<string> BootProblems { get; private set; }
+
         public static Player Player => Player.m_localPlayer;
 
         public static void Boot()
@@ -40,6 +43,7 @@ namespace Sproti.Tests
                 }
             };
             Host.Boot();
+            BootProblems = new List<string>(Problems);
         }
 
         // Moves the player to a spot of its own, far from every other test's, and lets the area load.

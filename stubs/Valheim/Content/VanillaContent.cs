@@ -204,6 +204,10 @@ public static class VanillaContent
         drop.m_itemData.m_shared.m_name = token;
         drop.m_itemData.m_shared.m_maxStackSize = stack;
         drop.m_itemData.m_shared.m_itemType = type;
+        // A blank icon, not readable, as the game's atlas icons are.
+        Texture2D icon = new Texture2D(64, 64) { name = name };
+        icon.Apply(false, true);
+        drop.m_itemData.m_shared.m_icons = new[] { Sprite.Create(icon, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f)) };
         s_db.m_items.Add(go);
         return drop;
     }

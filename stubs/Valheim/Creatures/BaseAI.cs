@@ -104,9 +104,9 @@ public class BaseAI : MonoBehaviour
 
     public virtual bool IsSleeping() => false;
 
+    // Only animals and monsters take a hurt as an alarm.
     public virtual void OnDamaged(float damage, Character attacker)
     {
-        if (m_canBeAlerted) { SetAlerted(true); }
     }
 
     public bool CanSenseTarget(Character target)
@@ -168,6 +168,8 @@ public class BaseAI : MonoBehaviour
 // Animals run from the strangers (other factions) they sense.
 public class AnimalAI : BaseAI
 {
+    public override void OnDamaged(float damage, Character attacker) => SetAlerted(true);
+
     public override bool UpdateAI(float dt)
     {
         if (!base.UpdateAI(dt)) { return false; }
@@ -199,6 +201,7 @@ public class MonsterAI : BaseAI
     }
 
     public override bool IsSleeping() => m_sleeping;
+    public override void OnDamaged(float damage, Character attacker) => SetAlerted(true);
 
     public void Wakeup()
     {

@@ -91,15 +91,26 @@ public class ZNetView : MonoBehaviour
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = f;
     public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
-    // Every peer's copy of the object is this one: its handler runs here at once, as this peer,
-    // so a handler on another player's object finds it is not the owner.
-    public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(Everybody, method, parameters);
+    // Without a target the call goes to the object's owner, as the game sends it.
+    public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(IsValid() ? m_zdo.GetOwner() : Everybody, method, parameters);
 
+    // Every peer's copy of the object is this one: its handler runs here at once, as the target peer
+    // (Everybody: as this one), so a handler reached by a peer that is not the owner finds it is not.
     public void InvokeRPC(long targetID, string method, params object[] parameters)
     {
         if (IsValid() && m_functions.TryGetValue(method.GetStableHashCode(), out Delegate f))
         {
-            ZRoutedRpc.Deliver(f, parameters, ZDOMan.instance.GetSessionID());
+            ZDOMan zdoMan = ZDOMan.instance;
+            long sender = zdoMan.m_sessionID;
+            zdoMan.m_sessionID = targetID == Everybody ? sender : targetID;
+            try
+            {
+                ZRoutedRpc.Deliver(f, parameters, sender);
+            }
+            finally
+            {
+                zdoMan.m_sessionID = sender;
+            }
         }
     }
 }
@@ -287,6 +298,12 @@ public class ObjectDB : MonoBehaviour
         foreach (GameObject item in m_items.Where(item => item))
         {
             m_itemByHash[item.name.GetStableHashCode()] = item;
+            // Each item's data knows its prefab, as the game's registers set it.
+            ItemDrop drop = item.GetComponent<ItemDrop>();
+            if (drop)
+            {
+                drop.m_itemData.m_dropPrefab = item;
+            }
         }
     }
 
