@@ -6,7 +6,6 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel
     {
-        None = 0,
         Fatal = 1,
         Error = 2,
         Warning = 4,

@@ -11,17 +11,14 @@ namespace Jotunn.Utils
     {
         NotEnforced,
         VersionCheckOnly,
-        EveryoneMustHaveMod,
-        ClientMustHaveMod,
-        ServerMustHaveMod
+        EveryoneMustHaveMod
     }
 
     public enum VersionStrictness
     {
         None,
         Major,
-        Minor,
-        Patch
+        Minor
     }
 
     // Read by the server when clients join; there is no second peer here, so it is only declared.

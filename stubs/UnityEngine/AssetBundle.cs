@@ -109,7 +109,6 @@ public sealed class AssetBundle : Object
     // Asset names match without case, as in Unity.
     public Object LoadAsset(string name, Type type)
         => m_assets.FirstOrDefault(a => a && type.IsInstanceOfType(a) && string.Equals(a.name, name, StringComparison.OrdinalIgnoreCase));
-    public T[] LoadAllAssets<T>() where T : Object => m_assets.OfType<T>().Where(a => a).ToArray();
 
     // Unload(true) also destroys what was loaded from the bundle; Unload(false) leaves it alive.
     public void Unload(bool unloadAllLoadedObjects)

@@ -61,8 +61,6 @@ public class Object
     public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         => (T)Cloner.Clone(original, null, position, rotation, true);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        => (T)Cloner.Clone(original, parent, position, rotation, true);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
     {
@@ -130,7 +128,6 @@ public sealed class GameObject : Object
     public int layer { get; set; }
     public string tag { get; set; } = "Untagged";
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name, params Type[] components)
     {
         this.name = name;
@@ -140,7 +137,6 @@ public sealed class GameObject : Object
     }
 
     public Transform transform => m_transform;
-    public GameObject gameObject => this;
     public bool activeSelf => m_activeSelf;
     public bool activeInHierarchy => m_activeSelf && (m_transform.m_parent == null || m_transform.m_parent.gameObject.activeInHierarchy);
 
@@ -182,7 +178,6 @@ public sealed class GameObject : Object
 
     public T GetComponent<T>() => m_components.OfType<T>().FirstOrDefault();
     public Component GetComponent(Type type) => m_components.FirstOrDefault(type.IsInstanceOfType);
-    public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
     public T[] GetComponents<T>() => m_components.OfType<T>().ToArray();
     public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Walk(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
@@ -276,13 +271,9 @@ public class Component : Object
     }
 
     public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-    public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
-    public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInParent<T>(bool includeInactive = true) => m_gameObject.GetComponentInParent<T>(includeInactive);
-    public T[] GetComponentsInParent<T>(bool includeInactive = true) => m_gameObject.GetComponentsInParent<T>(includeInactive);
 }
 
 public class Behaviour : Component
@@ -290,15 +281,6 @@ public class Behaviour : Component
     internal bool m_enabled = true;
     [NonSerialized] internal bool m_awoken, m_enabledCalled;
 
-    public bool enabled
-    {
-        get => m_enabled;
-        set
-        {
-            m_enabled = value;
-            if (m_awoken) Activate(true);
-        }
-    }
     public bool isActiveAndEnabled => m_enabled && m_gameObject.activeInHierarchy;
 
     // Awake the first time the object is active; OnEnable/OnDisable follow "enabled and active in hierarchy".
@@ -341,8 +323,6 @@ public class MonoBehaviour : Behaviour
 
     public void Invoke(string methodName, float time) => EngineLoop.AddTimer(this, methodName, time, -1f);
     public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineLoop.AddTimer(this, methodName, time, repeatRate);
-    public void CancelInvoke() => EngineLoop.s_timers.RemoveAll(t => t.m_owner == this);
-    public void CancelInvoke(string methodName) => EngineLoop.s_timers.RemoveAll(t => t.m_owner == this && t.m_method == methodName);
     public bool IsInvoking(string methodName) => EngineLoop.s_timers.Any(t => t.m_owner == this && t.m_method == methodName);
 
     // Runs at once up to its first yield, then on the frame clock; only on an active object, as in Unity.
@@ -358,8 +338,6 @@ public class MonoBehaviour : Behaviour
         r.Advance();
         return r.m_handle;
     }
-    public void StopCoroutine(Coroutine routine) => EngineLoop.s_routines.FirstOrDefault(r => r.m_handle == routine)?.Stop();
-    public void StopAllCoroutines() => EngineLoop.s_routines.Where(r => r.m_owner == this).ToList().ForEach(r => r.Stop());
 }
 
 // Message methods by name over the class chain, private ones included; the most derived declaration wins.

@@ -10,8 +10,7 @@ public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 [System.Flags]
 public enum RigidbodyConstraints
 {
-    None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32,
-    FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
+    FreezeAll = 126
 }
 
 public struct LayerMask
@@ -22,11 +21,7 @@ public struct LayerMask
         "ghost", "character_trigger", "static_solid", "piece_nonsolid", "character_net", "character_ghost", "hitbox", "character_noenv",
         "smoke", "vehicle", "Default_small", "viewblock", "pathblocker", "WaterVolume", "blocker", null, null, null, null
     };
-    public int value { get; set; }
-    public static implicit operator int(LayerMask m) => m.value;
-    public static implicit operator LayerMask(int i) => new LayerMask { value = i };
     public static int NameToLayer(string layerName) => System.Array.IndexOf(s_names, layerName);
-    public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
     public static int GetMask(params string[] layerNames) => layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
 }
 
@@ -36,7 +31,6 @@ public struct RaycastHit
     public Vector3 normal { get; set; }
     public float distance { get; set; }
     public Collider collider { get; internal set; }
-    public Transform transform => collider ? collider.transform : null;
 }
 
 public abstract class Collider : Component
@@ -47,7 +41,6 @@ public abstract class Collider : Component
 
     public bool enabled { get; set; } = true;
     public bool isTrigger { get; set; }
-    public Rigidbody attachedRigidbody => gameObject.GetComponentInParent<Rigidbody>();
     public abstract Bounds bounds { get; }
 
     // The world-space shape: Valid is false when there is none (a mesh collider without mesh);
@@ -55,7 +48,6 @@ public abstract class Collider : Component
     internal abstract bool Valid { get; }
     internal abstract Vector3 Closest(Vector3 p);
     internal float Distance(Vector3 p) => (Closest(p) - p).magnitude;
-    public Vector3 ClosestPoint(Vector3 position) => Valid ? Closest(position) : position;
 
     // A ray (unit d) marched by the distance to the convex shape, which never oversteps it. The ray misses once
     // the shape's nearest point falls behind it; from inside it does not hit, as in Unity.
@@ -186,7 +178,6 @@ public class Rigidbody : Component
 {
     public RigidbodyConstraints constraints { get; set; }
     public Vector3 linearVelocity { get; set; }
-    public bool isKinematic { get; set; }
     public Vector3 position
     {
         get => transform.position;

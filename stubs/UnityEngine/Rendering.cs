@@ -7,13 +7,13 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine;
 
-public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12 }
-public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-public enum FilterMode { Point, Bilinear, Trilinear }
+public enum TextureFormat { RGBA32 = 4, DXT5 = 12 }
+public enum TextureWrapMode { Repeat, Clamp }
+public enum FilterMode { Point, Bilinear }
 public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
 public enum RenderTextureReadWrite { Default, Linear, sRGB }
-public enum LightType { Spot, Directional, Point, Rectangle, Disc }
-public enum LightShadows { None, Hard, Soft }
+public enum LightType { Spot, Directional, Point }
+public enum LightShadows { None }
 
 public class UnityException : Exception
 {
@@ -92,7 +92,6 @@ public class Material : Object
     public void SetFloat(string name, float value) => m_props[name] = value;
     public float GetFloat(string name) => Get(name) is float f ? f : 0f;
     public void SetInt(string name, int value) => SetFloat(name, value);
-    public int GetInt(string name) => (int)GetFloat(name);
     public void SetTexture(string name, Texture value) => m_props[name] = value;
     public Texture GetTexture(string name) => Get(name) as Texture;
     public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
@@ -108,11 +107,6 @@ public class Material : Object
 public sealed class MaterialPropertyBlock
 {
     internal Dictionary<string, object> m_props = new Dictionary<string, object>();
-    public void Clear() => m_props.Clear();
-    public void SetColor(string name, Color value) => m_props[name] = value;
-    public Color GetColor(string name) => m_props.GetValueOrDefault(name) is Color c ? c : default;
-    public void SetFloat(string name, float value) => m_props[name] = value;
-    public float GetFloat(string name) => m_props.GetValueOrDefault(name) is float f ? f : 0f;
     public void SetTexture(string name, Texture value) => m_props[name] = value;
     public Texture GetTexture(string name) => m_props.GetValueOrDefault(name) as Texture;
 }
@@ -149,7 +143,6 @@ public sealed class Texture2D : Texture
 {
     bool m_readable = true;
     public TextureFormat format { get; private set; }
-    public bool isReadable => m_readable;
 
     public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
@@ -162,15 +155,8 @@ public sealed class Texture2D : Texture
         : throw new UnityException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts.");
     public Color32[] GetPixels32() => (Color32[])Readable().Clone();
     public void SetPixels32(Color32[] colors) => Array.Copy(colors, Readable(), Math.Min(colors.Length, m_pixels.Length));
-    public Color GetPixel(int x, int y) => Readable()[Mathf.Clamp(y, 0, m_height - 1) * m_width + Mathf.Clamp(x, 0, m_width - 1)];
-    public void SetPixel(int x, int y, Color color) => Readable()[y * m_width + x] = color;
     public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) => m_readable &= !makeNoLongerReadable;
     public void Compress(bool highQuality) => format = TextureFormat.DXT5;
-    public bool Reinitialize(int width, int height)
-    {
-        Allocate(width, height);
-        return true;
-    }
 
     // Reads the given rectangle of RenderTexture.active into this texture at (destX, destY).
     public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
@@ -187,16 +173,6 @@ public sealed class Texture2D : Texture
                 }
             }
         }
-    }
-}
-
-public static class ImageConversion
-{
-    // Takes the PNG's size from its header (IHDR width and height, big-endian); the pixels stay blank.
-    public static bool LoadImage(this Texture2D tex, byte[] data)
-    {
-        if (data == null || data.Length < 24 || data[1] != 'P' || data[2] != 'N' || data[3] != 'G') return false;
-        return tex.Reinitialize(data[16] << 24 | data[17] << 16 | data[18] << 8 | data[19], data[20] << 24 | data[21] << 16 | data[22] << 8 | data[23]);
     }
 }
 
@@ -259,7 +235,6 @@ public class Renderer : Component
     Material[] m_materials = new Material[0];
     [NonSerialized] bool[] m_instanced;
     [NonSerialized] MaterialPropertyBlock m_block;
-    public bool enabled { get; set; } = true;
     public int sortingOrder { get; set; }
 
     public Material sharedMaterial
@@ -272,56 +247,20 @@ public class Renderer : Component
         get => (Material[])m_materials.Clone();
         set => (m_materials, m_instanced) = ((Material[])value.Clone(), null);
     }
-    // As in Unity, reading material(s) gives this renderer its own copies.
-    public Material material
-    {
-        get => m_materials.Length > 0 ? Instance(0) : null;
-        set => sharedMaterial = value;
-    }
-    public Material[] materials
-    {
-        get => Enumerable.Range(0, m_materials.Length).Select(Instance).ToArray();
-        set => sharedMaterials = value;
-    }
-    Material Instance(int i)
-    {
-        m_instanced ??= new bool[m_materials.Length];
-        if (!m_instanced[i] && m_materials[i]) m_materials[i] = new Material(m_materials[i]) { name = m_materials[i].name + " (Instance)" };
-        m_instanced[i] = true;
-        return m_materials[i];
-    }
 
     public void SetPropertyBlock(MaterialPropertyBlock properties)
         => m_block = properties == null ? null : new MaterialPropertyBlock { m_props = new Dictionary<string, object>(properties.m_props) };
     public void GetPropertyBlock(MaterialPropertyBlock dest)
         => dest.m_props = m_block == null ? new Dictionary<string, object>() : new Dictionary<string, object>(m_block.m_props);
-
-    internal virtual Bounds LocalBounds => default;
-    // The local bounds' corners carried into world space.
-    public Bounds bounds
-    {
-        get
-        {
-            var lb = LocalBounds;
-            var b = new Bounds(transform.TransformPoint(lb.center), Vector3.zero);
-            for (int i = 0; i < 8; i++)
-            {
-                b.Encapsulate(transform.TransformPoint(lb.center + Vector3.Scale(lb.extents, new Vector3((i & 1) * 2 - 1, (i & 2) - 1, (i & 4) / 2 - 1))));
-            }
-            return b;
-        }
-    }
 }
 
 public class MeshRenderer : Renderer
 {
-    internal override Bounds LocalBounds => GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? default;
 }
 
 public class SkinnedMeshRenderer : Renderer
 {
     public Mesh sharedMesh { get; set; }
-    internal override Bounds LocalBounds => sharedMesh ? sharedMesh.bounds : default;
 }
 
 public class SpriteRenderer : Renderer
@@ -331,7 +270,6 @@ public class SpriteRenderer : Renderer
     public SpriteRenderer() => sharedMaterial = s_default ??= new Material(Shader.Find("Sprites/Default")) { name = "Sprites-Default" };
     public Sprite sprite { get; set; }
     public Color color { get; set; } = Color.white;
-    internal override Bounds LocalBounds => sprite ? sprite.bounds : default;
 }
 
 public sealed class Light : Behaviour
@@ -345,7 +283,6 @@ public sealed class Light : Behaviour
 
 public sealed class Camera : Behaviour
 {
-    public float fieldOfView { get; set; } = 60f;
 }
 
 public sealed class Animator : Behaviour { }

@@ -19,7 +19,6 @@ public class Transform : Component, IEnumerable
         set => SetParent(value, true);
     }
     public int childCount => m_children.Count;
-    public Transform GetChild(int index) => m_children[index];
     public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
     public bool IsChildOf(Transform parent) => this == parent || (m_parent != null && m_parent.IsChildOf(parent));
 
@@ -34,7 +33,6 @@ public class Transform : Component, IEnumerable
         return t;
     }
 
-    public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform p, bool worldPositionStays)
     {
         if (!p) p = null;
@@ -97,13 +95,10 @@ public class Transform : Component, IEnumerable
     // Unity's lossy scale: the scales up the chain multiplied, rotation's skew left out.
     public Vector3 lossyScale => m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
     public Vector3 forward => rotation * Vector3.forward;
-    public Vector3 right => rotation * Vector3.right;
-    public Vector3 up => rotation * Vector3.up;
     public void SetPositionAndRotation(Vector3 p, Quaternion r) => (position, rotation) = (p, r);
 
     public Vector3 TransformPoint(Vector3 p) => TransformVector(p) + position;
     public Vector3 InverseTransformPoint(Vector3 p) => InverseTransformVector(p - position);
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
     public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
     public Vector3 TransformVector(Vector3 v)
     {
@@ -117,12 +112,6 @@ public class Transform : Component, IEnumerable
         => m_parent == null ? Matrix4x4.TRS(m_localPosition, m_localRotation, m_localScale)
             : m_parent.localToWorldMatrix * Matrix4x4.TRS(m_localPosition, m_localRotation, m_localScale);
     public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-
-    public void LookAt(Transform target) => LookAt(target.position);
-    public void LookAt(Vector3 worldPosition)
-    {
-        if (worldPosition != position) rotation = Quaternion.LookRotation(worldPosition - position);
-    }
 }
 
 public class RectTransform : Transform

@@ -5,7 +5,7 @@ using UnityEngine.UI;
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Vulkan = 21 }
+    public enum GraphicsDeviceType { Null = 4 }
     public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
 }
 
@@ -19,17 +19,12 @@ namespace UnityEngine.UI
     }
 
     public abstract class MaskableGraphic : Graphic { }
-
-    public class Image : MaskableGraphic
-    {
-        public Sprite sprite { get; set; }
-    }
 }
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028 }
-    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
+    public enum TextAlignmentOptions { TopLeft = 257, Center = 514 }
+    public enum TextWrappingModes { NoWrap, Normal }
 
     public class TMP_FontAsset : ScriptableObject { }
 

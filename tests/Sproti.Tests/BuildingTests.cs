@@ -30,9 +30,9 @@ namespace Sproti.Tests
             // Triggers, pickables, plants and pieces around it never leave it without room.
             var trigger = Thing(spot, "static_solid", null);
             trigger.GetComponent<Collider>().isTrigger = true;
-            Spawn("Pickable_Dandelion", spot + Vector3.right);
-            Spawn("Beech_Sapling", spot - Vector3.right);
-            var bench = Spawn("piece_workbench", spot + V(0f, 2.5f));
+            Game.Spawn("Pickable_Dandelion", spot + Vector3.right);
+            Game.Spawn("Beech_Sapling", spot - Vector3.right);
+            var bench = Game.Spawn("piece_workbench", spot + V(0f, 2.5f));
 
             // Outside its four biomes, said before anything else (here: not on the ground).
             Heightmap.AddBiomeRegion(site, 10f, Heightmap.Biome.Swamp);
@@ -45,7 +45,7 @@ namespace Sproti.Tests
 
             // Solid things within 3 m leave no room.
             foreach (var obstacle in new[] { Thing(spot, "static_solid", null), Thing(spot, "Default", typeof(MineRock)), Thing(spot, "Default", typeof(MineRock5)),
-                Spawn("Spawner_GreydwarfNest", spot + V(3f, 0f)) })
+                Game.Spawn("Spawner_GreydwarfNest", spot + V(3f, 0f)) })
             {
                 Game.Aim("Sproti_Tree", spot);
                 Refused(Player.PlacementStatus.Invalid, "$msg_sproti_needs_room");
@@ -57,11 +57,11 @@ namespace Sproti.Tests
             var foreign = OthersPiece("Sproti_Tree", spot + V(22f, 0f));
             Game.Aim("Sproti_Tree", spot);
             Refused(Player.PlacementStatus.Invalid, "$msg_sproti_foreign_area");
-            Remove(foreign);
+            Game.TakeDown(foreign);
             foreign = OthersPiece("Sproti_NurseryMarker", spot + V(-26f, 0f));
             Game.Aim("Sproti_Tree", spot);
             Refused(Player.PlacementStatus.Invalid, "$msg_sproti_foreign_area");
-            Remove(foreign);
+            Game.TakeDown(foreign);
 
             // A tree of the player's far away is known only to the server, which selecting the piece asks.
             var far = ZDOMan.instance.CreateNewZDO(site + V(300f, 300f), "Sproti_Tree".GetStableHashCode());
@@ -75,7 +75,7 @@ namespace Sproti.Tests
             Assert.DoesNotContain(player.GetInventory().GetAllItems(), item => item.m_shared.m_name != "$item_hammer");
             Assert.Equal(player.GetPlayerID(), tree.GetComponent<Piece>().GetCreator());
             Assert.StartsWith("Sproti's Tree (Viking)", tree.GetComponent<CraftingStation>().GetHoverText());
-            Remove(tree);
+            Game.TakeDown(tree);
             Object.Destroy(trigger);
             Cleanup();
         }
@@ -101,10 +101,10 @@ namespace Sproti.Tests
 
             // The spawner brings Sproti, who starts inside his tree; another player's is that player's friend.
             Game.Seconds(1.2f);
-            Assert.True(SprotiAI.IsInsideTree(tree.GetSproti().GetComponent<ZNetView>().GetZDO()));
+            Assert.True(Game.IsInsideTree(tree.GetSproti()));
             Assert.Equal("Sproti", tree.GetSproti().GetComponent<Character>().GetHoverText());
             Assert.Equal("Astrid's friend Sproti", foreign.GetSproti().GetComponent<Character>().GetHoverText());
-            Remove(foreign);
+            Game.TakeDown(foreign);
 
             // Beyond use distance the tree only says so; within it, it offers its uses.
             var station = tree.GetComponent<CraftingStation>();
@@ -131,12 +131,12 @@ namespace Sproti.Tests
             Assert.Equal(2, Near(TreeChest.Instances, at).Count());
 
             // A builder who has seen the move-in does not get it again.
-            Remove(SprotiTree.FindAt(at));
+            Game.TakeDown(SprotiTree.FindAt(at));
             Game.Seconds(1.2f);
             RecipeUnlock.MarkMoveInSeen(Game.Player);
             tree = Game.PlaceTree(at);
             Assert.False(FreedSproti.MoveInAt(tree));
-            Remove(tree);
+            Game.TakeDown(tree);
             Object.Destroy(location.gameObject);
             Cleanup();
         }
@@ -148,9 +148,9 @@ namespace Sproti.Tests
             var player = Game.Player;
             var at = site + V(0f, 5f);
             var tree = Game.PlaceTree(at);
-            var nursery = PlaceNursery(site + V(-5f, 2f));
-            tree.GetInput().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Resin"), 3);
-            tree.GetOutput().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Bronze"), 4);
+            var nursery = Game.PlaceNursery(site + V(-5f, 2f));
+            Game.Put(tree.GetInput(), "Resin", 3);
+            Game.Put(tree.GetOutput(), "Bronze", 4);
             Game.Seconds(1.2f);
             var sproti = tree.SprotiId;
             Assert.NotNull(ZDOMan.instance.GetZDO(sproti));
@@ -159,8 +159,8 @@ namespace Sproti.Tests
             Game.Aim("Sproti_Tree", site + V(5f, 0f));
             Refused(Player.PlacementStatus.Invalid, "$msg_sproti_has_home");
 
-            Remove(tree);
-            Assert.Equal(Localization.instance.Localize("$msg_sproti_nursery_now_inactive"), Said);
+            Game.TakeDown(tree);
+            Assert.Equal(Localization.instance.Localize("$msg_sproti_nursery_now_inactive"), Game.CenterMessage);
             Assert.False(nursery.IsActive);
             Assert.Empty(Near(TreeChest.Instances, at));
             Assert.Equal(3, Dropped("$item_resin", at));
@@ -171,7 +171,7 @@ namespace Sproti.Tests
             Assert.Equal(Player.PlacementStatus.Invalid, player.m_placementStatus);
             Game.Seconds(2.2f);
             Assert.Equal(Player.PlacementStatus.Valid, player.m_placementStatus);
-            Remove(nursery);
+            Game.TakeDown(nursery);
             Cleanup();
         }
 
@@ -185,7 +185,7 @@ namespace Sproti.Tests
 
             // Learned in the move-in scene (see FreedTests), it is paid with a level 1 hoe: the better one stays.
             Game.Give("Hoe", 1, 2);
-            var nursery = PlaceNursery(site + V(-5f, 2f));
+            var nursery = Game.PlaceNursery(site + V(-5f, 2f));
             Assert.Equal(0, player.GetInventory().CountItems("$item_hoe", 1));
             Assert.Equal(1, player.GetInventory().CountItems("$item_hoe", 2));
             Assert.True(tree.GetComponent<TreeNursery>().HasArea);
@@ -193,16 +193,11 @@ namespace Sproti.Tests
             Assert.False(tree.ContainsWorkPoint(site + V(-22f, 2f)));
 
             // With the regrowth perk bought at the tree, the hover has its line and Alt+Use shows the areas.
-            player.transform.position = site + V(0f, 2f);
             Game.Give("Acorn", 10);
             Game.Give("YmirRemains", 3);
             Game.Give("Silver", 8);
-            Assert.True(player.Interact(tree.gameObject, false, false));
-            var gui = InventoryGui.instance;
-            gui.SetRecipe(gui.m_availableRecipes.FindIndex(pair => pair.Recipe.m_item.name == "Sproti_PerkRegrowth"));
-            gui.OnCraftPressed();
-            Game.Seconds(2.1f);
-            gui.Hide();
+            Game.BuyPerk(tree, "Sproti_PerkRegrowth", site + V(0f, 2f));
+            InventoryGui.instance.Hide();
             Assert.Contains("+ Tree Nursery", tree.GetComponent<CraftingStation>().GetHoverText());
             Assert.Equal("Sproti's Tree Nursery (Viking)\n<color=#9fd27a>+ Regrowth</color>\n[<color=yellow><b>Left Shift + E</b></color>] Show area",
                 nursery.GetHoverText());
@@ -211,7 +206,7 @@ namespace Sproti.Tests
             Assert.True(Markers(tree));
 
             // Inactive without the tree (the server's word is kept 10 s), too far from a new one beyond 32 m.
-            Remove(tree);
+            Game.TakeDown(tree);
             Game.Frames(21, 0.5f);
             Assert.EndsWith("<color=red>Inactive (NO TREE)</color>", nursery.GetHoverText());
             player.transform.position = site + V(40f, 0f);
@@ -220,8 +215,8 @@ namespace Sproti.Tests
             Assert.Contains("<color=red>+ Tree Nursery (TOO FAR)</color>", tree.GetComponent<CraftingStation>().GetHoverText());
             Assert.False(tree.GetComponent<TreeNursery>().HasArea);
             PlaceNurseryRefused(site + V(45f, 0f), "$msg_sproti_nursery_inactive_exists");
-            Remove(tree);
-            Remove(nursery);
+            Game.TakeDown(tree);
+            Game.TakeDown(nursery);
             player.m_knownRecipes.Remove("$sproti_perk_regrowth");
             Cleanup();
         }
@@ -254,7 +249,7 @@ namespace Sproti.Tests
             Assert.False(Console.instance.IsCheatsEnabled());
             Game.Frames(1);
             PlaceNurseryRefused(site + V(5f, 2f), "$msg_sproti_nursery_exists");
-            Remove(Near(NurseryMarker.All, spot).Single());
+            Game.TakeDown(Near(NurseryMarker.All, spot).Single());
 
             // Beyond 32 m of the tree, and near another player's tree.
             player.transform.position = site + V(36f, 0f);
@@ -262,8 +257,8 @@ namespace Sproti.Tests
             var foreign = OthersPiece("Sproti_Tree", site + V(36f, 5f));
             player.transform.position = site + V(10f, 0f);
             PlaceNurseryRefused(site + V(12f, 5f), "$msg_sproti_foreign_area");
-            Remove(foreign);
-            Remove(tree);
+            Game.TakeDown(foreign);
+            Game.TakeDown(tree);
             Cleanup();
         }
 
@@ -275,7 +270,7 @@ namespace Sproti.Tests
             Assert.Equal(status != Player.PlacementStatus.Valid, player.m_placementGhost.GetComponent<Piece>().m_invalidPlacementHeightlight);
             MessageHud.instance.m_messageCenterText.text = "";
             Assert.False(player.TryPlacePiece(player.GetSelectedPiece()));
-            Assert.Equal(Localization.instance.Localize(message), Said);
+            Assert.Equal(Localization.instance.Localize(message), Game.CenterMessage);
         }
 
         // A box on the layer, with the component if given, 2 m beside the spot.
@@ -302,15 +297,6 @@ namespace Sproti.Tests
             }
         }
 
-        private static NurseryMarker PlaceNursery(Vector3 at)
-        {
-            Game.Give("Hoe", 1);
-            AimNursery(at);
-            Assert.True(Game.Player.TryPlacePiece(Game.Player.GetSelectedPiece()), Said);
-            Game.Frames(1);
-            return Near(NurseryMarker.All, at).Single();
-        }
-
         // The ghost is red for every refusal but the hoe's, which only placing checks.
         private static void PlaceNurseryRefused(Vector3 at, string message)
         {
@@ -318,25 +304,11 @@ namespace Sproti.Tests
             {
                 Game.Give("Hoe", 1);
             }
-            AimNursery(at);
+            Game.AimNursery(at);
             Refused(message == "$msg_sproti_perk_level1" ? Player.PlacementStatus.Valid : Player.PlacementStatus.Invalid, message);
         }
 
-        // The nursery learned, its other costs at hand, selected and aimed at the spot.
-        private static void AimNursery(Vector3 at)
-        {
-            RecipeUnlock.LearnNursery(Game.Player);
-            Game.Give("ElderBark", 10);
-            Game.Give("BirchSeeds", 6);
-            Game.Give("Wood", 10);
-            Game.Aim("Sproti_NurseryMarker", at);
-        }
-
         private static Vector3 V(float x, float z) => new Vector3(x, 0f, z);
-
-        private static GameObject Spawn(string prefab, Vector3 at) => Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
-
-        private static string Said => MessageHud.instance.m_messageCenterText.text;
 
         private static IEnumerable<T> Near<T>(IEnumerable<T> things, Vector3 at) where T : Component
             => things.Where(thing => Utils.DistanceXZ(thing.transform.position, at) < 5f);
@@ -347,18 +319,11 @@ namespace Sproti.Tests
         private static bool Markers(SprotiTree tree)
             => tree.GetComponentsInChildren<CircleProjector>(true).All(marker => marker.gameObject.activeInHierarchy);
 
-        private static void Remove(Component piece)
-        {
-            piece.GetComponent<WearNTear>().Remove();
-            Game.Frames(1);
-        }
-
         // Lets a removal's second asking run out, then forgets what the test gave and taught.
         private static void Cleanup()
         {
             Game.Frames(5, 0.5f);
-            Game.Player.GetInventory().RemoveAll();
-            RecipeUnlock.Forget(Game.Player);
+            Game.ClearPlayer();
             Heightmap.ClearBiomeRegions();
         }
     }

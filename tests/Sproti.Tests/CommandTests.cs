@@ -77,9 +77,8 @@ namespace Sproti.Tests
                 ZNetScene.instance.Destroy(freed.gameObject);
             }
             Host.Command("devcommands");
-            tree.GetComponent<WearNTear>().Remove();
-            RecipeUnlock.Forget(player);
-            player.GetInventory().RemoveAll();
+            Game.TakeDown(tree, 0);
+            Game.ClearPlayer();
             Game.Frames(1);
         }
 

@@ -47,7 +47,7 @@ namespace Sproti.Tests
             AssertLine(freed, "$sproti_freed_2", "Working");
 
             // Use skips only the line shown: two presses before the next frame skip one line.
-            Assert.True(player.Interact(freed.gameObject, false, false));
+            Game.Use(freed);
             player.Interact(freed.gameObject, false, false);
             Game.Frames(1);
             AssertLine(freed, "$sproti_freed_3", "Judging");
@@ -66,8 +66,7 @@ namespace Sproti.Tests
             Game.Seconds(1.1f);
             Assert.False(freed);
 
-            RecipeUnlock.Forget(player);
-            player.GetInventory().RemoveAll();
+            Game.ClearPlayer();
         }
 
         [Fact]
@@ -84,7 +83,7 @@ namespace Sproti.Tests
             Assert.Empty(Object.FindObjectsOfType<FreedSproti>());
 
             // Another player's knowledge is read from the flag on his ZDO.
-            var other = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), site + new Vector3(-5f, 0f, 0f), Quaternion.identity);
+            var other = Game.Spawn("Player", site + new Vector3(-5f, 0f, 0f));
             SmashNest(site + new Vector3(-5f, 0f, 5f), Lucky);
             var freed = Freed();
             ZNetScene.instance.Destroy(freed.gameObject);
@@ -139,9 +138,8 @@ namespace Sproti.Tests
             Game.Seconds(1.1f);
             Assert.False(freed);
 
-            tree.GetComponent<WearNTear>().Remove();
-            RecipeUnlock.Forget(player);
-            player.GetInventory().RemoveAll();
+            Game.TakeDown(tree, 0);
+            Game.ClearPlayer();
         }
 
         [Fact]
@@ -156,22 +154,20 @@ namespace Sproti.Tests
             AssertLine(freed, "$sproti_movein_4", "Working");
 
             // The tree removed: the scene ends at once and the nursery stays unknown.
-            tree.GetComponent<WearNTear>().Remove();
-            Game.Frames(1);
+            Game.TakeDown(tree);
             Assert.Null(Chat.instance.FindNpcText(freed.gameObject));
             Game.Seconds(1.1f);
             Assert.False(freed);
             Assert.False(RecipeUnlock.IsNurseryKnown(player));
             Assert.False(RecipeUnlock.HasSeenMoveIn(player));
 
-            RecipeUnlock.Forget(player);
-            player.GetInventory().RemoveAll();
+            Game.ClearPlayer();
         }
 
         // The player's hit destroys a nest at the spot, with the nest's roll seeded.
         private static void SmashNest(Vector3 at, int seed)
         {
-            var nest = Object.Instantiate(ZNetScene.instance.GetPrefab("Spawner_GreydwarfNest"), at, Quaternion.identity);
+            var nest = Game.Spawn("Spawner_GreydwarfNest", at);
             var hit = new HitData(1000f) { m_point = at };
             hit.SetAttacker(Game.Player);
             Random.InitState(seed);
@@ -195,9 +191,7 @@ namespace Sproti.Tests
         private static void AssertLine(FreedSproti freed, string line, string face)
         {
             Assert.Equal(line, Chat.instance.FindNpcText(freed.gameObject)?.m_text);
-            var block = new MaterialPropertyBlock();
-            freed.transform.Find("Visual/Rig/Model/" + SprotiFace.BodyPart).GetComponent<Renderer>().GetPropertyBlock(block);
-            Assert.Equal("Sproti2_Wood_" + face, block.GetTexture("_MainTex").name);
+            Assert.Equal("Sproti2_Wood_" + face, Game.FaceTexture(freed));
         }
 
         // Degrees between where his body faces and the point.

@@ -20,11 +20,11 @@ namespace Sproti.Tests
             var tree = Ready(site, out var sproti);
             // Sproti is inside: only the tree has a pin, from its embedded icon.
             Assert.Equal(new[] { (SprotiMap.TreeIcon, tree.transform.position) }, Pins());
-            var nursery = PlaceNursery(site);
+            var nursery = Game.PlaceNursery(site + new Vector3(14f, 0f, 6f), new Vector3(-6f, 0f, 0f));
             Assert.Contains((SprotiMap.NurseryIcon, nursery.transform.position), Pins());
 
             // With a cultivator in his seed chest he comes out to work: his pin goes with him.
-            GiveCultivator(tree);
+            Game.Put(tree.GetInput(), "Cultivator", 1);
             Game.Seconds(3f);
             var first = sproti.transform.position;
             Assert.Contains((SprotiMap.SprotiIcon, first), Pins());
@@ -48,9 +48,9 @@ namespace Sproti.Tests
         {
             var site = Game.NewSite();
             var tree = Ready(site, out _);
-            var nursery = PlaceNursery(site);
+            var nursery = Game.PlaceNursery(site + new Vector3(14f, 0f, 6f), new Vector3(-6f, 0f, 0f));
             // The player opens the seed chest: Sproti steps out to watch.
-            Game.Player.Interact(tree.GetInput().gameObject, false, false);
+            Game.Use(tree.GetInput());
             Game.Seconds(2f);
             Assert.Equal(new[] { SprotiMap.SprotiIcon, SprotiMap.TreeIcon, SprotiMap.NurseryIcon }, Icons());
 
@@ -100,9 +100,9 @@ namespace Sproti.Tests
             Assert.False(shown.activeSelf);
 
             // Out cultivating: his cultivator goes with him and its icon shows, a little smaller than an item.
-            GiveCultivator(tree);
+            Game.Put(tree.GetInput(), "Cultivator", 1);
             Game.Seconds(2.5f);
-            Assert.Equal(("Cultivator", false), (SprotiAI.GetThought(sproti.m_nview.GetZDO()), cultivator.activeSelf));
+            Assert.Equal(("Cultivator", false), (Game.ThoughtOf(sproti), cultivator.activeSelf));
             Assert.Equal((true, Icon("Cultivator"), 1f), (icon.gameObject.activeInHierarchy, icon.sprite, icon.color.a));
             Assert.Equal(0.8f, icon.transform.localScale.y * icon.sprite.bounds.size.y, 3);
 
@@ -186,19 +186,19 @@ namespace Sproti.Tests
             var site = Game.NewSite();
             var tree = Ready(site, out var sproti);
             var rig = sproti.transform.Find("Visual/Rig");
-            var body = Body(rig);
+            var body = Game.BodyRenderer(sproti);
 
             // His model from the bundle, the face meshes gone, the game's material with the leaf glowing.
             Assert.Null(rig.Find("Model/Sproti2_Eye_L") ?? rig.Find("Model/Sproti2_Mouth_Idling"));
             Assert.True(rig.Find("Model/Sproti2_Twig/Sproti2_Leaf").GetComponent<Renderer>().sharedMaterial.IsKeywordEnabled("_EMISSION"));
             Assert.NotNull(rig.Find("Model/Sproti2_Twig/Sproti2_Leaf/Glow").GetComponent<Light>());
-            Assert.Equal((false, "Sproti2_Wood_Idling"), (rig.gameObject.activeSelf, Face(body)));
+            Assert.Equal((false, "Sproti2_Wood_Idling"), (rig.gameObject.activeSelf, Game.FaceTexture(sproti)));
 
             // Out working, he hops: the landing sound at 0.6 x HopVolume and pitch 0.7, none at volume 0.
-            GiveCultivator(tree);
+            Game.Put(tree.GetInput(), "Cultivator", 1);
             Sproti.HopVolume.Value = 0.5f;
             var sounds = Listen(4f);
-            Assert.Equal((true, "Sproti2_Wood_Working"), (rig.gameObject.activeSelf, Face(body)));
+            Assert.Equal((true, "Sproti2_Wood_Working"), (rig.gameObject.activeSelf, Game.FaceTexture(sproti)));
             Assert.NotEmpty(sounds);
             Assert.All(sounds, s => Assert.Equal((0.3f, 0.7f), (s.GetVolumeModifier(), s.GetPitchModifier())));
             Sproti.HopVolume.Value = 0f;
@@ -206,13 +206,10 @@ namespace Sproti.Tests
             Sproti.HopVolume.Value = 1f;
 
             // A greydwarf near: he stares at it in fright, then fades into the tree through transparent copies.
-            var greydwarf = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), sproti.transform.position + new Vector3(6f, 0f, 0f), Quaternion.identity);
+            var greydwarf = Game.Spawn("Greydwarf", sproti.transform.position + new Vector3(6f, 0f, 0f));
             var opaque = body.sharedMaterial;
-            for (int i = 0; i < 250 && !SprotiAI.IsInsideTree(sproti.m_nview.GetZDO()); i++)
-            {
-                Game.Frames(1);
-            }
-            Assert.Equal("Sproti2_Wood_Fleeing", Face(body));
+            Game.Until(() => Game.IsInsideTree(sproti), 5f);
+            Assert.Equal("Sproti2_Wood_Fleeing", Game.FaceTexture(sproti));
             Game.Seconds(0.76f);
             var faded = body.sharedMaterial;
             Assert.Equal((opaque.name + "_Fade", 3000, true), (faded.name, faded.renderQueue, faded.IsKeywordEnabled("_ALPHABLEND_ON")));
@@ -234,10 +231,10 @@ namespace Sproti.Tests
             SetDayTime(0.5f);
 
             // The player opens his seed chest: he steps out and looks up at him (the day's glow settled meanwhile).
-            Game.Player.Interact(tree.GetInput().gameObject, false, false);
+            Game.Use(tree.GetInput());
             Game.Seconds(1.5f);
             Game.Frames(11, 1f);
-            Assert.Equal("Sproti2_Wood_Judging", Face(Body(rig)));
+            Assert.Equal("Sproti2_Wood_Judging", Game.FaceTexture(sproti));
             var toHead = Game.Player.GetHeadPoint() - (rig.parent.position + Vector3.up * 0.6f);
             float up = Mathf.Atan2(toHead.y, new Vector2(toHead.x, toHead.z).magnitude) * Mathf.Rad2Deg;
             Assert.InRange(up, 1f, 25f);
@@ -264,7 +261,6 @@ namespace Sproti.Tests
             var site = Game.NewSite();
             var tree = Ready(site, out var sproti);
             var rig = sproti.transform.Find("Visual/Rig");
-            var body = Body(rig);
             var face = new SprotiFace(rig);
             foreach (var (style, suffix) in new[] { (SprotiFace.Style.HD, "_HD"), (SprotiFace.Style.Valheim, "") })
             {
@@ -276,8 +272,8 @@ namespace Sproti.Tests
                 foreach (var expression in new[] { SprotiFace.Expression.Fleeing, SprotiFace.Expression.Working })
                 {
                     face.Set(expression);
-                    Assert.Equal("Sproti2_Wood_" + expression + suffix, Face(body));
-                    Assert.Equal("Sproti2_Glow_" + expression + suffix, Face(body, "_EmissionMap"));
+                    Assert.Equal("Sproti2_Wood_" + expression + suffix, Game.FaceTexture(sproti));
+                    Assert.Equal("Sproti2_Glow_" + expression + suffix, Game.FaceTexture(sproti, "_EmissionMap"));
                 }
             }
             Remove(tree);
@@ -286,36 +282,10 @@ namespace Sproti.Tests
         // The tree built by the player 6 m ahead, with Sproti spawned in it; the move-in scene counts as seen.
         private static SprotiTree Ready(Vector3 site, out SprotiAI sproti)
         {
-            RecipeUnlock.MarkMoveInSeen(Game.Player);
-            TreeLimit.Forced = true;   // trees of other tests may stand elsewhere
-            var tree = Game.PlaceTree(site + new Vector3(0f, 0f, 6f));
-            TreeLimit.Forced = false;
-            for (int i = 0; i < 100 && !tree.GetSproti(); i++)
-            {
-                Game.Frames(1);
-            }
+            SprotiTree tree;
+            (tree, sproti) = Game.PlaceTreeWithSproti(site + new Vector3(0f, 0f, 6f), 2f);
             Game.Frames(2);
-            sproti = tree.GetSproti();
-            Assert.NotNull(sproti);
             return tree;
-        }
-
-        // The nursery built by the player 14 m beside his tree, as the move-in scene taught him.
-        private static NurseryMarker PlaceNursery(Vector3 site)
-        {
-            var at = site + new Vector3(14f, 0f, 6f);
-            RecipeUnlock.LearnNursery(Game.Player);
-            Game.Give("Hoe", 1);
-            Game.Give("ElderBark", 10);
-            Game.Give("BirchSeeds", 6);
-            Game.Give("Wood", 10);
-            var stand = Game.Player.transform.position;
-            Game.Player.transform.position = at - new Vector3(6f, 0f, 0f);   // within the hammer's reach
-            Game.Aim("Sproti_NurseryMarker", at);
-            Assert.True(Game.Player.TryPlacePiece(Game.Player.GetSelectedPiece()), "nursery not placed: " + Game.Player.m_placementStatus);
-            Game.Player.transform.position = stand;
-            Game.Frames(2);
-            return NurseryMarker.Of(Game.Player.GetPlayerID()).Single();
         }
 
         // Takes the nursery and the tree down with its chests and Sproti, and the player forgets what the tests taught him.
@@ -323,16 +293,12 @@ namespace Sproti.Tests
         {
             foreach (var nursery in NurseryMarker.Of(Game.Player.GetPlayerID()).ToList())
             {
-                nursery.GetComponent<WearNTear>().Remove();
+                Game.TakeDown(nursery, 0);
             }
-            tree.GetComponent<WearNTear>().Remove();
+            Game.TakeDown(tree, 0);
             Game.Seconds(3.5f);
-            RecipeUnlock.Forget(Game.Player);
-            Game.Player.GetInventory().RemoveAll();
+            Game.ClearPlayer();
         }
-
-        // Work for Sproti: he comes out to cultivate.
-        private static void GiveCultivator(SprotiTree tree) => tree.GetInput().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Cultivator"), 1);
 
         private static List<(string icon, Vector3 at)> Pins() =>
             Minimap.instance.m_pins.Select(p => (p.m_icon ? p.m_icon.name : null, p.m_pos)).ToList();
@@ -340,15 +306,6 @@ namespace Sproti.Tests
         private static IEnumerable<string> Icons() => Pins().Select(p => p.icon).OrderBy(i => i.Length);
 
         private static Sprite Icon(string item) => ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.GetIcon();
-
-        private static Renderer Body(Transform rig) => rig.Find("Model/" + SprotiFace.BodyPart).GetComponent<Renderer>();
-
-        private static string Face(Renderer body, string slot = "_MainTex")
-        {
-            var block = new MaterialPropertyBlock();
-            body.GetPropertyBlock(block);
-            return block.GetTexture(slot)?.name;
-        }
 
         // Shows the thought each frame, as the house does.
         private static void Think(SprotiThought thought, string what, float seconds)

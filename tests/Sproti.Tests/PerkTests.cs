@@ -17,21 +17,9 @@ namespace Sproti.Tests
         // After each test, failed ones too: the panel shut, the keys off, its tree down, the player emptied.
         public void Dispose()
         {
-            InventoryGui.instance.Hide();
             ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.NoCraftCost);
             ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.NoBuildCost);
-            foreach (var at in m_built)
-            {
-                Game.Player.transform.position = at;
-                Game.Frames(2);
-                var tree = SprotiTree.FindAt(at);
-                if (tree)
-                {
-                    TakeDown(tree);
-                }
-            }
-            Game.Player.GetInventory().RemoveAll();
-            RecipeUnlock.Forget(Game.Player);
+            Game.TakeDownTrees(m_built, tree => TakeDown(tree));
         }
 
         [Fact]
@@ -44,7 +32,7 @@ namespace Sproti.Tests
             // Other stations list no perks.
             var bench = CraftingStation.m_allStations.Find(s => s.m_name == "$piece_workbench" && Vector3.Distance(s.transform.position, site) < 10f);
             Game.Player.transform.position = bench.transform.position - Vector3.forward;
-            Assert.True(Game.Player.Interact(bench.gameObject, false, false));
+            Game.Use(bench);
             Assert.DoesNotContain(gui.m_availableRecipes, r => r.Recipe.m_item.name.StartsWith("Sproti_Perk"));
             gui.Hide();
 
@@ -52,19 +40,19 @@ namespace Sproti.Tests
             var upgraded = Game.Give("Cultivator", 1, 2);
             Array.ForEach(new[] { "FineWood", "Iron", "Acorn", "YmirRemains", "Silver" }, item => Game.Give(item, 1));
             Game.Give("Hammer", Game.Player.GetInventory().GetEmptySlots());
-            Open(tree);
+            Game.OpenPanel(tree);
             Assert.Equal(new[] { Chests, Radius, Regrowth }, gui.m_availableRecipes.Select(r => r.Recipe.m_item.name).OrderBy(n => n));
-            Select(Radius);
+            Game.SelectRecipe(Radius);
             Assert.DoesNotContain("$item_weight", gui.m_recipeTooltip);
             gui.OnCraftPressed();
             Assert.Null(gui.m_craftRecipe);
-            Assert.Equal(Localization.instance.Localize("$msg_sproti_perk_level1"), MessageHud.instance.m_messageCenterText.text);
+            Assert.Equal(Localization.instance.Localize("$msg_sproti_perk_level1"), Game.CenterMessage);
 
             // With a level 1 one it is bought: paid, unlocked, never in the inventory, and no longer listed.
             Game.Player.GetInventory().RemoveItem(Game.Player.GetInventory().GetAllItems().Last());
             Game.Give("Cultivator", 1);
             Assert.Equal(0, Game.Player.GetInventory().GetEmptySlots());
-            Buy(tree, Radius);
+            Game.BuyPerk(tree, Radius);
             Assert.Equal((int)TreePerks.Perk.Radius, tree.Perks);
             Assert.Equal(new[] { upgraded }, Game.Player.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == "Cultivator"));
             Assert.DoesNotContain(Game.Player.GetInventory().GetAllItems(), i => i.m_dropPrefab.name.StartsWith("Sproti_Perk"));
@@ -76,11 +64,7 @@ namespace Sproti.Tests
         {
             var site = Game.NewSite();
             var tree = Build(site);
-            Game.Give("Cultivator", 1);
-            Game.Give("FineWood", 20);
-            Game.Give("Iron", 4);
-            Buy(tree, Radius);
-            Buy(tree, Chests);
+            BuyRadiusAndChests(tree);
             string hover = tree.GetComponent<CraftingStation>().GetHoverText();
             Assert.Contains("Bigger work area", hover);
             Assert.Contains("Storage expansion", hover);
@@ -104,11 +88,7 @@ namespace Sproti.Tests
         {
             var site = Game.NewSite();
             var tree = Build(site);
-            Game.Give("Cultivator", 1);
-            Game.Give("FineWood", 20);
-            Game.Give("Iron", 4);
-            Buy(tree, Radius);
-            Buy(tree, Chests);
+            BuyRadiusAndChests(tree);
             Assert.Empty(Game.Player.GetInventory().GetAllItems());
             Assert.Equal(new[] { "Cultivator:1", "FineWood:20", "Iron:4" }, TakeDown(tree));
         }
@@ -122,7 +102,7 @@ namespace Sproti.Tests
             // Free with the NoCraftCost key: the cultivator stays.
             Game.Give("Cultivator", 1);
             ZoneSystem.instance.SetGlobalKey(GlobalKeys.NoCraftCost);
-            Buy(tree, Radius);
+            Game.BuyPerk(tree, Radius);
             ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.NoCraftCost);
             Assert.Single(Game.Player.GetInventory().GetAllItems());
             Game.Player.GetInventory().RemoveAll();
@@ -133,8 +113,8 @@ namespace Sproti.Tests
             Game.Give("Acorn", 10).m_cheated = true;
             Game.Give("YmirRemains", 3);
             Game.Give("Silver", 8);
-            Buy(tree, Chests);
-            Buy(tree, Regrowth);
+            Game.BuyPerk(tree, Chests);
+            Game.BuyPerk(tree, Regrowth);
             tree.GetComponent<ZNetView>().InvokeRPC("Sproti_Unlock", (int)TreePerks.Perk.Regrowth, 1 /* paid */, 0 /* hops */);
 
             // Where building is free the costs drop at once.
@@ -186,25 +166,14 @@ namespace Sproti.Tests
             return tree;
         }
 
-        private static void Open(SprotiTree tree)
+        // The radius and the chests perks bought with their costs in hand.
+        private static void BuyRadiusAndChests(SprotiTree tree)
         {
-            Game.Player.transform.position = tree.transform.position - Vector3.forward * 2f;
-            Assert.True(Game.Player.Interact(tree.gameObject, false, false));
-        }
-
-        private static void Select(string perk)
-        {
-            var gui = InventoryGui.instance;
-            gui.SetRecipe(gui.m_availableRecipes.FindIndex(r => r.Recipe.m_item.name == perk));
-        }
-
-        // Crafts the perk at the tree's panel, as the player clicks and waits.
-        private static void Buy(SprotiTree tree, string perk)
-        {
-            Open(tree);
-            Select(perk);
-            InventoryGui.instance.OnCraftPressed();
-            Game.Seconds(2.1f);
+            Game.Give("Cultivator", 1);
+            Game.Give("FineWood", 20);
+            Game.Give("Iron", 4);
+            Game.BuyPerk(tree, Radius);
+            Game.BuyPerk(tree, Chests);
         }
 
         private static void AssertApplied(SprotiTree tree)
@@ -226,8 +195,7 @@ namespace Sproti.Tests
             InventoryGui.instance.Hide();
             Vector3 at = tree.transform.position;
             tree.GetComponent<ZNetView>().ClaimOwnership();
-            tree.GetComponent<WearNTear>().Remove();
-            Game.Frames(2);
+            Game.TakeDown(tree, 2);
             var drops = ItemDrop.s_instances.Where(d => Vector3.Distance(d.transform.position, at) < 3f).ToList();
             var found = drops.GroupBy(d => (d.m_itemData.m_dropPrefab.name, d.m_itemData.m_cheated))
                 .Select(g => g.Key.name + ":" + g.Sum(d => d.m_itemData.m_stack) + (g.Key.m_cheated ? " cheated" : ""))

@@ -13,22 +13,7 @@ namespace Sproti.Tests
         private readonly List<Vector3> m_built = new List<Vector3>();
 
         // After each test, failed ones too: its tree down, the player emptied.
-        public void Dispose()
-        {
-            InventoryGui.instance.Hide();
-            foreach (var at in m_built)
-            {
-                Game.Player.transform.position = at;
-                Game.Frames(2);
-                var tree = SprotiTree.FindAt(at);
-                if (tree)
-                {
-                    TakeDown(tree);
-                }
-            }
-            Game.Player.GetInventory().RemoveAll();
-            RecipeUnlock.Forget(Game.Player);
-        }
+        public void Dispose() => Game.TakeDownTrees(m_built, tree => Game.TakeDown(tree, 2));
 
         [Fact]
         public void AFelledBeechInARegrowthTreesAreaStandsAgain()
@@ -63,7 +48,7 @@ namespace Sproti.Tests
                 Fell(spot, 1f);
             }
             var roof = Object.Instantiate(ZNetScene.instance.GetPrefab("woodwall"), roofed + new Vector3(0f, 3f, -1f), Quaternion.Euler(90f, 0f, 0f));
-            var sapling = Object.Instantiate(ZNetScene.instance.GetPrefab("Beech_Sapling"), crowded + new Vector3(2f, 0f, 0f), Quaternion.identity);
+            var sapling = Game.Spawn("Beech_Sapling", crowded + new Vector3(2f, 0f, 0f));
 
             // Without the perk nothing regrows, and the stumps keep the game's hover.
             Later(5001f);
@@ -73,7 +58,7 @@ namespace Sproti.Tests
             // A timer drawn under a tree that is then taken down is drawn anew once a rebuilt tree gains the perk.
             BuyRegrowth(tree);
             Check();
-            TakeDown(tree);
+            Game.TakeDown(tree, 2);
             Later(5001f);
             tree = Build(at);
             BuyRegrowth(tree);
@@ -107,20 +92,15 @@ namespace Sproti.Tests
             Game.Give("Acorn", 10);
             Game.Give("YmirRemains", 3);
             Game.Give("Silver", 8);
-            Game.Player.transform.position = tree.transform.position - Vector3.forward * 2f;
-            Assert.True(Game.Player.Interact(tree.gameObject, false, false));
-            var gui = InventoryGui.instance;
-            gui.SetRecipe(gui.m_availableRecipes.FindIndex(r => r.Recipe.m_item.name == "Sproti_PerkRegrowth"));
-            gui.OnCraftPressed();
-            Game.Seconds(2.1f);
-            gui.Hide();
+            Game.BuyPerk(tree, "Sproti_PerkRegrowth");
+            InventoryGui.instance.Hide();
             Assert.True(tree.HasPerk(TreePerks.Perk.Regrowth));
         }
 
         // A beech of that size felled by damage, as an axe does.
         private static void Fell(Vector3 at, float scale)
         {
-            var beech = Object.Instantiate(ZNetScene.instance.GetPrefab("Beech1"), at, Quaternion.identity);
+            var beech = Game.Spawn("Beech1", at);
             beech.GetComponent<ZNetView>().SetLocalScale(Vector3.one * scale);
             beech.GetComponent<TreeBase>().Damage(new HitData(1000f));
             Game.Frames(1);
@@ -141,11 +121,5 @@ namespace Sproti.Tests
 
         private static TreeBase Beech(Vector3 at)
             => Object.FindObjectsOfType<TreeBase>().FirstOrDefault(beech => Vector3.Distance(beech.transform.position, at) < 0.1f);
-
-        private static void TakeDown(SprotiTree tree)
-        {
-            tree.GetComponent<WearNTear>().Remove();
-            Game.Frames(2);
-        }
     }
 }

@@ -20,24 +20,24 @@ namespace Sproti.Tests
             var site = Game.NewSite();
             With(site + Ahead, (sproti, tree) =>
             {
-                Put(tree.GetInput(), "Cultivator", 1);
-                Assert.True(Until(() => Thought(sproti) == "Cultivator", 5f), "he goes cultivating");
+                Game.Put(tree.GetInput(), "Cultivator", 1);
+                Assert.True(Game.Until(() => Game.ThoughtOf(sproti) == "Cultivator", 5f), "he goes cultivating");
                 Vector3 away = (sproti.transform.position - Game.Player.transform.position).normalized;
-                var monster = Spawn("Greydwarf", sproti.transform.position + away * 6f);
-                Assert.True(Until(() => Thought(sproti) == "!", 3f), "a greydwarf alarms him");
+                var monster = Game.Spawn("Greydwarf", sproti.transform.position + away * 6f);
+                Assert.True(Game.Until(() => Game.ThoughtOf(sproti) == "!", 3f), "a greydwarf alarms him");
                 // outside he first faces where it comes from
                 Assert.True(Facing(sproti, monster.transform.position) > 0.9f, "faces the greydwarf");
                 Game.Seconds(1.2f);
-                Assert.False(Inside(sproti));
-                Assert.True(Until(() => Inside(sproti), 2.5f), "fades into the tree");
+                Assert.False(Game.IsInsideTree(sproti));
+                Assert.True(Game.Until(() => Game.IsInsideTree(sproti), 2.5f), "fades into the tree");
                 ZNetScene.instance.Destroy(monster);
                 // it is gone, yet he stays hidden until 30 s after he last sensed it
                 Game.Frames(130, 0.2f);
-                Assert.True(Inside(sproti));
+                Assert.True(Game.IsInsideTree(sproti));
                 Assert.True(Alarmed(sproti));
-                Assert.True(Until(() => !Alarmed(sproti), 6f, 0.2f), "feels safe again");
+                Assert.True(Game.Until(() => !Alarmed(sproti), 6f, 0.2f), "feels safe again");
                 // and looks for work at once, not at his next look around minutes later
-                Assert.True(Until(() => Thought(sproti) == "Cultivator", 3f), "back to work");
+                Assert.True(Game.Until(() => Game.ThoughtOf(sproti) == "Cultivator", 3f), "back to work");
             });
         }
 
@@ -48,8 +48,8 @@ namespace Sproti.Tests
             With(site + Ahead, (sproti, tree) =>
             {
                 // no frame passes here, so he senses nothing: each alarm comes from what is handed to him
-                var monster = Spawn("Greydwarf", sproti.transform.position + new Vector3(3f, 0f, 0f)).GetComponent<Character>();
-                var deer = Spawn("Deer", sproti.transform.position + new Vector3(4f, 0f, 0f)).GetComponent<Character>();
+                var monster = Game.Spawn("Greydwarf", sproti.transform.position + new Vector3(3f, 0f, 0f)).GetComponent<Character>();
+                var deer = Game.Spawn("Deer", sproti.transform.position + new Vector3(4f, 0f, 0f)).GetComponent<Character>();
                 // BaseAI.IsEnemy is his "is a monster"
                 monster.GetComponent<MonsterAI>().m_sleeping = true;
                 Assert.False(sproti.IsEnemy(monster));
@@ -109,25 +109,25 @@ namespace Sproti.Tests
             With(site + Ahead, (sproti, tree) =>
             {
                 var chest = tree.GetInput();
-                Open(chest);
-                Assert.True(Until(() => !Inside(sproti) && Thought(sproti) == "?", 1f), "steps out");
+                Game.Use(chest);
+                Assert.True(Game.Until(() => !Game.IsInsideTree(sproti) && Game.ThoughtOf(sproti) == "?", 1f), "steps out");
                 // every client's puppet faces whom his ZDO names
                 Assert.Equal(Game.Player.GetZDOID(), sproti.m_nview.GetZDO().GetZDOID("sproti_look_at"));
                 Game.Seconds(4f);
                 Assert.Same(Game.Player, sproti.transform.Find("Visual/Rig").GetComponent<SprotiPuppet>().LookTarget);
-                Assert.False(Inside(sproti));
+                Assert.False(Game.IsInsideTree(sproti));
                 InventoryGui.instance.Hide();
                 Game.Seconds(2.5f);
-                Assert.False(Inside(sproti));
-                Assert.True(Until(() => Inside(sproti) && Thought(sproti) == "", 1f), "back in 3 s after the chest closed");
+                Assert.False(Game.IsInsideTree(sproti));
+                Assert.True(Game.Until(() => Game.IsInsideTree(sproti) && Game.ThoughtOf(sproti) == "", 1f), "back in 3 s after the chest closed");
                 Assert.True(sproti.m_nview.GetZDO().GetZDOID("sproti_look_at").IsNone());
                 // a chest changed while he watched sends him to work (one open as he gets in is none of his business)
                 Game.Seconds(0.5f);
-                Open(chest);
-                Assert.True(Until(() => !Inside(sproti), 1f));
-                Put(chest, "Cultivator", 1);
+                Game.Use(chest);
+                Assert.True(Game.Until(() => !Game.IsInsideTree(sproti), 1f));
+                Game.Put(chest, "Cultivator", 1);
                 InventoryGui.instance.Hide();
-                Assert.True(Until(() => Thought(sproti) == "Cultivator", 3f), "goes cultivating");
+                Assert.True(Game.Until(() => Game.ThoughtOf(sproti) == "Cultivator", 3f), "goes cultivating");
             });
         }
 
@@ -141,25 +141,25 @@ namespace Sproti.Tests
                 Vector3 field = site + new Vector3(7f, 0f, 6f);
                 Heightmap.Paint(field, 1.5f, TerrainModifier.PaintType.Cultivate, 1f);
                 var chest = tree.GetInput();
-                Put(chest, "CarrotSeeds", 5);
-                Assert.True(Until(() => Thought(sproti) == "plant:Carrot", 3f), "heads out to plant");
+                Game.Put(chest, "CarrotSeeds", 5);
+                Assert.True(Game.Until(() => Game.ThoughtOf(sproti) == "plant:Carrot", 3f), "heads out to plant");
                 // opened while he is on his way: he waits at the spot, facing the chest
-                Open(chest);
-                Assert.True(Until(() => Thought(sproti) == "?", 6f), "waits");
+                Game.Use(chest);
+                Assert.True(Game.Until(() => Game.ThoughtOf(sproti) == "?", 6f), "waits");
                 Game.Seconds(1f);
                 Assert.Equal(0, Plants(field));
                 Assert.True(Facing(sproti, chest.transform.position) > 0.9f, "faces the chest");
                 InventoryGui.instance.Hide();
                 // at his next look, a second later: no new search, no walk to the chest
-                Assert.True(Until(() => Plants(field) == 1, 1.1f), "goes on planting");
+                Assert.True(Game.Until(() => Plants(field) == 1, 1.1f), "goes on planting");
                 // busy for 20 s: he walks home, and plants once it is free
-                Open(chest);
-                Assert.True(Until(() => Thought(sproti) == "?", 2f));
+                Game.Use(chest);
+                Assert.True(Game.Until(() => Game.ThoughtOf(sproti) == "?", 2f));
                 Game.Frames(90, 0.2f);
-                Assert.Equal("?", Thought(sproti));
-                Assert.True(Until(() => Thought(sproti) == "home", 2f), "gives up after 20 s");
+                Assert.Equal("?", Game.ThoughtOf(sproti));
+                Assert.True(Game.Until(() => Game.ThoughtOf(sproti) == "home", 2f), "gives up after 20 s");
                 InventoryGui.instance.Hide();
-                Assert.True(Until(() => Plants(field) > 1, 5f), "plants once it is free");
+                Assert.True(Game.Until(() => Plants(field) > 1, 5f), "plants once it is free");
             });
         }
 
@@ -169,21 +169,21 @@ namespace Sproti.Tests
             var site = Game.NewSite();
             With(site + Ahead, (sproti, tree) =>
             {
-                var crop = Spawn("Pickable_Carrot", site + new Vector3(4f, 0f, 6f)).GetComponent<Pickable>();
+                var crop = Game.Spawn("Pickable_Carrot", site + new Vector3(4f, 0f, 6f)).GetComponent<Pickable>();
                 var output = tree.GetOutput();
                 crop.m_nview.GetZDO().SetOwner(OtherPeer);
                 // a carrot stored in his harvest chest sends him looking
-                Put(output, "Carrot", 1);
+                Game.Put(output, "Carrot", 1);
                 output.m_nview.GetZDO().SetOwner(OtherPeer);
-                Assert.True(Until(() => Thought(sproti) == "harvest:Carrot", 3f), "heads out to harvest");
+                Assert.True(Game.Until(() => Game.ThoughtOf(sproti) == "harvest:Carrot", 3f), "heads out to harvest");
                 // the owner hands over the chest nobody uses, never the crop: 5 s without it and he gives up
-                Assert.True(Until(() => Thought(sproti) == "home", 10f), "gives up");
+                Assert.True(Game.Until(() => Game.ThoughtOf(sproti) == "home", 10f), "gives up");
                 Assert.True(output.m_nview.IsOwner());
                 Assert.Equal(OtherPeer, crop.m_nview.GetZDO().GetOwner());
                 Assert.True(crop.CanBePicked());
                 // nor a chest in use: the other player has the seed chest open
                 var input = tree.GetInput();
-                Open(input);
+                Game.Use(input);
                 input.m_nview.GetZDO().SetOwner(OtherPeer);
                 OwnershipRpc.Request(input.m_nview);
                 Assert.Equal(OtherPeer, input.m_nview.GetZDO().GetOwner());
@@ -201,15 +201,14 @@ namespace Sproti.Tests
             {
                 var input = tree.GetInput();
                 var output = tree.GetOutput();
-                Put(output, "Wood", 3);
+                Game.Put(output, "Wood", 3);
                 ZDO outputZdo = output.m_nview.GetZDO();
                 outputZdo.SetOwner(OtherPeer);
                 // a request passed on three times is dropped by a peer that does not own the chest
                 output.m_nview.InvokeRPC(ZNetView.Everybody, "Sproti_Remove", 3);
                 Game.Frames(1);
                 Assert.True(output);
-                tree.GetComponent<WearNTear>().Remove();
-                Game.Frames(2);
+                Game.TakeDown(tree, 2);
                 Assert.False(tree || sproti || input || output);
                 Assert.Null(ZDOMan.instance.GetZDO(outputZdo.m_uid));
                 Assert.Equal(3, Dropped("Wood", outputZdo.GetPosition()));
@@ -227,10 +226,10 @@ namespace Sproti.Tests
             {
                 var moveIn = Object.FindObjectsOfType<FreedSproti>().Single(f => f.transform.position == sproti.transform.position);
                 ZDO him = sproti.m_nview.GetZDO(), chest = tree.GetInput().m_nview.GetZDO();
-                Put(tree.GetInput(), "Wood", 3);
+                Game.Put(tree.GetInput(), "Wood", 3);
                 // the tree vanishes without being taken down (deleted elsewhere): no removal requests go out
                 ZNetScene.instance.Destroy(tree.gameObject);
-                Assert.True(Until(() => !moveIn, 3f), "the move-in scene ends");
+                Assert.True(Game.Until(() => !moveIn, 3f), "the move-in scene ends");
                 // only his place loaded, not the tree's: gone and unloaded look alike, he stays
                 Game.Player.transform.position = new Vector3(at.x, 32f, 100f);
                 Game.Frames(30, 0.25f);
@@ -241,10 +240,10 @@ namespace Sproti.Tests
                 Assert.True(chest.IsValid());
                 // all loaded: he goes at his next check, the chest at its second
                 Game.Player.transform.position = at + new Vector3(0f, 0f, -6f);
-                Assert.True(Until(() => !him.IsValid(), 6f, 0.1f), "Sproti goes");
+                Assert.True(Game.Until(() => !him.IsValid(), 6f, 0.1f), "Sproti goes");
                 Game.Frames(30, 0.1f);
                 Assert.True(chest.IsValid());
-                Assert.True(Until(() => !chest.IsValid(), 10f, 0.1f), "the chest goes");
+                Assert.True(Game.Until(() => !chest.IsValid(), 10f, 0.1f), "the chest goes");
                 Assert.Equal(3, Dropped("Wood", chest.GetPosition()));
             }, moveIn: true);
         }
@@ -257,24 +256,23 @@ namespace Sproti.Tests
             {
                 Assert.Equal("Idling", Face(sproti));
                 var chest = tree.GetInput();
-                Open(chest);
-                Assert.True(Until(() => Thought(sproti) == "?", 1f));
+                Game.Use(chest);
+                Assert.True(Game.Until(() => Game.ThoughtOf(sproti) == "?", 1f));
                 Assert.Equal("Judging", Face(sproti));
-                Put(chest, "Cultivator", 1);
+                Game.Put(chest, "Cultivator", 1);
                 InventoryGui.instance.Hide();
-                Assert.True(Until(() => Thought(sproti) == "Cultivator", 3f));
+                Assert.True(Game.Until(() => Game.ThoughtOf(sproti) == "Cultivator", 3f));
                 Assert.Equal("Working", Face(sproti));
                 sproti.m_character.Damage(new HitData(1f) { m_hitType = HitData.HitType.Turret });
                 Game.Frames(1);
                 Assert.Equal("Fleeing", Face(sproti));
                 Assert.True(sproti.transform.Find("Visual/Rig").GetComponent<SprotiPuppet>().Scared);
                 // his tree taken down while he is out: sad, though still alarmed, he fades away
-                tree.GetComponent<WearNTear>().Remove();
-                Game.Frames(1);
+                Game.TakeDown(tree);
                 Assert.True(Alarmed(sproti));
                 Assert.Equal("Judging", Face(sproti));
-                Assert.Equal("", Thought(sproti));
-                Assert.True(Until(() => !sproti, 4f), "fades and goes");
+                Assert.Equal("", Game.ThoughtOf(sproti));
+                Assert.True(Game.Until(() => !sproti, 4f), "fades and goes");
             });
         }
 
@@ -285,24 +283,9 @@ namespace Sproti.Tests
             Vector3 stand = at + new Vector3(0f, 0f, -6f);
             Game.Player.transform.position = stand;
             Game.Frames(2);
-            if (!moveIn)
-            {
-                RecipeUnlock.MarkMoveInSeen(Game.Player);
-            }
-            TreeLimit.Forced = true;
-            SprotiTree tree;
             try
             {
-                tree = Game.PlaceTree(at);
-            }
-            finally
-            {
-                TreeLimit.Forced = false;
-            }
-            try
-            {
-                Assert.True(Until(() => tree.GetSproti(), 3f), "Sproti comes");
-                var sproti = tree.GetSproti();
+                var (tree, sproti) = Game.PlaceTreeWithSproti(at, 3f, moveIn);
                 Game.Frames(2);
                 job(sproti, tree);
             }
@@ -311,43 +294,16 @@ namespace Sproti.Tests
                 InventoryGui.instance.Hide();
                 Game.Player.transform.position = stand;
                 Game.Frames(2);
-                tree = SprotiTree.FindAt(at);
+                var tree = SprotiTree.FindAt(at);
                 var sproti = tree ? tree.GetSproti() : null;
                 if (tree)
                 {
-                    tree.GetComponent<WearNTear>().Remove();
+                    Game.TakeDown(tree, 0);
                 }
-                Until(() => !sproti, 4f);
-                Game.Player.GetInventory().RemoveAll();
-                RecipeUnlock.Forget(Game.Player);
+                Game.Until(() => !sproti, 4f);
+                Game.ClearPlayer();
             }
         }
-
-        private static bool Until(Func<bool> done, float seconds, float deltaTime = SprotiExample.Host.FrameTime)
-        {
-            for (float time = 0f; time < seconds; time += deltaTime)
-            {
-                if (done())
-                {
-                    return true;
-                }
-                Game.Frames(1, deltaTime);
-            }
-            return done();
-        }
-
-        private static GameObject Spawn(string prefab, Vector3 at)
-            => Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
-
-        // As the player opens it: it is in use, his ZDO is the player's.
-        private static void Open(Container chest) => Assert.True(Game.Player.Interact(chest.gameObject, false, false));
-
-        private static void Put(Container chest, string item, int amount)
-            => chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), amount);
-
-        private static bool Inside(SprotiAI sproti) => SprotiAI.IsInsideTree(sproti.m_nview.GetZDO());
-
-        private static string Thought(SprotiAI sproti) => SprotiAI.GetThought(sproti.m_nview.GetZDO());
 
         private static bool Alarmed(SprotiAI sproti) => sproti.m_nview.GetZDO().GetBool(ZDOVars.s_alert);
 
@@ -360,12 +316,7 @@ namespace Sproti.Tests
         }
 
         // The expression whose texture his body shows.
-        private static string Face(SprotiAI sproti)
-        {
-            var block = new MaterialPropertyBlock();
-            sproti.transform.Find("Visual/Rig/Model/Sproti2_Body").GetComponent<Renderer>().GetPropertyBlock(block);
-            return block.GetTexture("_MainTex").name.Replace("Sproti2_Wood_", "");
-        }
+        private static string Face(SprotiAI sproti) => Game.FaceTexture(sproti)?.Replace("Sproti2_Wood_", "");
 
         private static int Plants(Vector3 field)
             => Object.FindObjectsOfType<Plant>().Count(plant => Vector3.Distance(plant.transform.position, field) < 3f);

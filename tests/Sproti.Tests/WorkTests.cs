@@ -1,5 +1,4 @@
 // Sproti's work: he cultivates, harvests into the harvest chest, plants from the seed chest, and the seed chest's advice.
-using System;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -15,18 +14,18 @@ namespace Sproti.Tests
             var site = Game.NewSite();
             var (tree, sproti) = PlaceTree(site);
             int before = Cultivated(tree);
-            var cultivator = tree.GetInput().GetInventory().AddItem(Item("Cultivator"), 1);
+            var cultivator = Game.Put(tree.GetInput(), "Cultivator", 1);
 
-            Assert.True(Until(() => Thought(sproti) == "Cultivator", 150));
-            Assert.True(Until(() => Cultivated(tree) >= before + 15, 300), "cultivated " + (Cultivated(tree) - before));
+            Assert.True(Game.Until(() => Game.ThoughtOf(sproti) == "Cultivator", 3f));
+            Assert.True(Game.Until(() => Cultivated(tree) >= before + 15, 6f), "cultivated " + (Cultivated(tree) - before));
             // Never the paved path at the door, where he starts.
             Assert.DoesNotContain(Vertices(tree), v => DoorPath.Covers(tree.transform, v) && IsCultivated(v));
 
             // Taking the cultivator out stops him at the next spot: he goes home and nothing more is tilled.
             tree.GetInput().GetInventory().RemoveItem(cultivator);
-            Assert.True(Until(() => Thought(sproti) == "home", 100));
+            Assert.True(Game.Until(() => Game.ThoughtOf(sproti) == "home", 2f));
             int stopped = Cultivated(tree);
-            Assert.True(Until(() => SprotiAI.IsInsideTree(Zdo(sproti)), 400));
+            Assert.True(Game.Until(() => Game.IsInsideTree(sproti), 8f));
             Assert.Equal(stopped, Cultivated(tree));
             TakeDown(tree);
         }
@@ -43,15 +42,15 @@ namespace Sproti.Tests
 
             // A turnip put into the harvest chest makes him look around; the sort with stack space goes first, though the carrot is nearer.
             var output = tree.GetOutput().GetInventory();
-            output.AddItem(Item("Turnip"), 1);
-            Assert.True(Until(() => Thought(sproti).StartsWith("harvest:"), 150));
-            Assert.Equal("harvest:Turnip", Thought(sproti));
-            Assert.True(Until(() => output.CountItems("$item_carrot") == 1, 700));
+            Game.Put(tree.GetOutput(), "Turnip", 1);
+            Assert.True(Game.Until(() => Game.ThoughtOf(sproti).StartsWith("harvest:"), 3f));
+            Assert.Equal("harvest:Turnip", Game.ThoughtOf(sproti));
+            Assert.True(Game.Until(() => output.CountItems("$item_carrot") == 1, 14f));
             Assert.Equal(2, output.CountItems("$item_turnip"));
             Assert.False(turnip.CanBePicked());
             Assert.False(carrot.CanBePicked());
             // Back inside with nothing left: out of his reach, and no crop of the fields, are left alone.
-            Assert.True(Until(() => SprotiAI.IsInsideTree(Zdo(sproti)), 500));
+            Assert.True(Game.Until(() => Game.IsInsideTree(sproti), 10f));
             Assert.True(far.CanBePicked());
             Assert.True(dandelion.CanBePicked());
             Assert.Empty(DropsNear(tree));
@@ -65,15 +64,15 @@ namespace Sproti.Tests
             var (tree, sproti) = PlaceTree(site);
             var carrot = Crop("Pickable_Carrot", tree, new Vector3(3f, 0f, -3f));
             var output = tree.GetOutput().GetInventory();
-            output.AddItem(Item("Wood"), output.GetEmptySlots() * Item("Wood").GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize);
+            Game.Put(tree.GetOutput(), "Wood", output.GetEmptySlots() * ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize);
             Game.Frames(150);
             Assert.True(carrot.CanBePicked());
-            Assert.Equal("", Thought(sproti));
+            Assert.Equal("", Game.ThoughtOf(sproti));
 
             // A carrot stack of another quality leaves room by count, so he picks; the carrot can't join it and stays on the ground.
             output.RemoveItem(output.GetAllItems()[0]);
-            output.AddItem(Item("Carrot"), 49, 2);
-            Assert.True(Until(() => !carrot.CanBePicked(), 400));
+            Game.Put(tree.GetOutput(), "Carrot", 49, 2);
+            Assert.True(Game.Until(() => !carrot.CanBePicked(), 8f));
             Assert.Equal(49, output.CountItems("$item_carrot"));
             Assert.Equal("$item_carrot", Assert.Single(DropsNear(tree)).m_itemData.m_shared.m_name);
             TakeDown(tree);
@@ -92,8 +91,8 @@ namespace Sproti.Tests
             Player.m_localPlayer = null;
             try
             {
-                tree.GetInput().GetInventory().AddItem(Item("Wood"), 1);
-                Assert.True(Until(() => !crop.CanBePicked(), 400));
+                Game.Put(tree.GetInput(), "Wood", 1);
+                Assert.True(Game.Until(() => !crop.CanBePicked(), 8f));
                 Assert.Equal(1, tree.GetOutput().GetInventory().CountItems("$item_carrot"));
             }
             finally
@@ -114,10 +113,10 @@ namespace Sproti.Tests
                 Till(tree.transform.TransformPoint(new Vector3(x, 0f, z)));
             }
             Game.Player.transform.position = site;
-            tree.GetInput().GetInventory().AddItem(Item("CarrotSeeds"), 12);
+            Game.Put(tree.GetInput(), "CarrotSeeds", 12);
 
-            Assert.True(Until(() => Thought(sproti) == "plant:Carrot", 150));
-            Assert.True(Until(() => SprotiAI.IsInsideTree(Zdo(sproti)) && Thought(sproti) == "", 900));
+            Assert.True(Game.Until(() => Game.ThoughtOf(sproti) == "plant:Carrot", 3f));
+            Assert.True(Game.Until(() => Game.IsInsideTree(sproti) && Game.ThoughtOf(sproti) == "", 18f));
             var plants = Object.FindObjectsOfType<Plant>().Where(p => p.name.StartsWith("sapling_carrot")).ToList();
             Assert.NotEmpty(plants);
             Assert.Equal(12 - plants.Count, tree.GetInput().GetInventory().CountItems("$item_carrotseeds"));
@@ -140,22 +139,12 @@ namespace Sproti.Tests
         {
             var site = Game.NewSite();
             var (tree, sproti) = PlaceTree(site);
-            RecipeUnlock.LearnNursery(Game.Player);
-            Game.Give("Hoe", 1);
-            Game.Give("ElderBark", 10);
-            Game.Give("BirchSeeds", 6);
-            Game.Give("Wood", 10);
-            var at = tree.transform.position + new Vector3(0f, 0f, -14f);
-            Game.Player.transform.position = at + new Vector3(0f, 0f, 4f);
-            Game.Aim("Sproti_NurseryMarker", at);
-            Assert.True(Game.Player.TryPlacePiece(Game.Player.GetSelectedPiece()), "nursery not placed: " + Game.Player.m_placementStatus);
-            Game.Player.transform.position = site;
-            Game.Frames(2);
+            Game.PlaceNursery(tree.transform.position + new Vector3(0f, 0f, -14f), new Vector3(0f, 0f, 4f));
             Assert.True(tree.GetComponent<TreeNursery>().HasArea);
 
-            tree.GetInput().GetInventory().AddItem(Item("BeechSeeds"), 3);
-            Assert.True(Until(() => Thought(sproti) == "plant:BeechSeeds", 150));
-            Assert.True(Until(() => SprotiAI.IsInsideTree(Zdo(sproti)) && Thought(sproti) == "", 1500));
+            Game.Put(tree.GetInput(), "BeechSeeds", 3);
+            Assert.True(Game.Until(() => Game.ThoughtOf(sproti) == "plant:BeechSeeds", 3f));
+            Assert.True(Game.Until(() => Game.IsInsideTree(sproti) && Game.ThoughtOf(sproti) == "", 30f));
             var saplings = Object.FindObjectsOfType<Plant>().Where(p => p.name.StartsWith("Beech_Sapling")).ToList();
             Assert.Equal(3, saplings.Count);
             foreach (var sapling in saplings)
@@ -164,7 +153,7 @@ namespace Sproti.Tests
                 Assert.All(saplings.Where(other => other != sapling), other =>
                     Assert.True(Utils.DistanceXZ(other.transform.position, sapling.transform.position) >= TreeSpacing.Distance(sapling, other)));
             }
-            Object.FindObjectsOfType<NurseryMarker>().Single().GetComponent<WearNTear>().Remove();
+            Game.TakeDown(Object.FindObjectsOfType<NurseryMarker>().Single(), 0);
             TakeDown(tree);
         }
 
@@ -175,18 +164,18 @@ namespace Sproti.Tests
             var (tree, sproti) = PlaceTree(site);
             // An empty chest: he looked when he arrived and stays in.
             Game.Frames(50);
-            Assert.True(SprotiAI.IsInsideTree(Zdo(sproti)));
+            Assert.True(Game.IsInsideTree(sproti));
 
             // Barley doesn't grow in the meadows, even on tilled ground; saplings need a nursery.
             Till(tree.transform.TransformPoint(new Vector3(0f, 0f, -4f)));
             Game.Player.transform.position = site;
-            tree.GetInput().GetInventory().AddItem(Item("Barley"), 5);
-            tree.GetInput().GetInventory().AddItem(Item("BeechSeeds"), 5);
+            Game.Put(tree.GetInput(), "Barley", 5);
+            Game.Put(tree.GetInput(), "BeechSeeds", 5);
             for (int i = 0; i < 100; i++)
             {
                 Game.Frames(1);
-                Assert.True(SprotiAI.IsInsideTree(Zdo(sproti)));
-                Assert.Equal("", Thought(sproti));
+                Assert.True(Game.IsInsideTree(sproti));
+                Assert.Equal("", Game.ThoughtOf(sproti));
             }
             Assert.DoesNotContain(Object.FindObjectsOfType<Plant>(), p => Utils.DistanceXZ(p.transform.position, site) < 40f);
             TakeDown(tree);
@@ -200,25 +189,25 @@ namespace Sproti.Tests
             var chest = tree.GetInput();
             var text = MessageHud.instance.m_messageCenterText;
 
-            Assert.True(Game.Player.Interact(chest.gameObject, false, false));
+            Game.Use(chest);
             text.text = "";
-            chest.GetInventory().AddItem(Item("CarrotSeeds"), 5);
+            Game.Put(chest, "CarrotSeeds", 5);
             Assert.Equal("", text.text);
-            chest.GetInventory().AddItem(Item("Barley"), 5);
+            Game.Put(chest, "Barley", 5);
             Assert.Equal("Barley doesn't grow here", text.text);
             text.text = "";
-            chest.GetInventory().AddItem(Item("Barley"), 5);
+            Game.Put(chest, "Barley", 5);
             Assert.Equal("", text.text);
-            chest.GetInventory().AddItem(Item("BeechSeeds"), 5);
+            Game.Put(chest, "BeechSeeds", 5);
             Assert.Equal("No active tree nursery", text.text);
 
             // Closed, nothing is said; opened again, it is said again.
             InventoryGui.instance.Hide();
             text.text = "";
-            chest.GetInventory().AddItem(Item("Barley"), 5);
+            Game.Put(chest, "Barley", 5);
             Assert.Equal("", text.text);
-            Assert.True(Game.Player.Interact(chest.gameObject, false, false));
-            chest.GetInventory().AddItem(Item("Barley"), 5);
+            Game.Use(chest);
+            Game.Put(chest, "Barley", 5);
             Assert.Equal("Barley doesn't grow here", text.text);
             InventoryGui.instance.Hide();
             TakeDown(tree);
@@ -226,17 +215,12 @@ namespace Sproti.Tests
 
         private int m_problems;
 
-        // The tree built by the player, its move-in scene already seen, and its sproti once the spawner brought him.
+        // The tree built 6 m ahead with Sproti in it, idle; what is logged from here on is checked when it is taken down.
         private (SprotiTree, SprotiAI) PlaceTree(Vector3 site)
         {
             m_problems = Game.Problems.Count;
-            RecipeUnlock.MarkMoveInSeen(Game.Player);
-            TreeLimit.Forced = true;
-            var tree = Game.PlaceTree(site + new Vector3(0f, 0f, 6f));
-            TreeLimit.Forced = false;
-            Assert.True(Until(() => tree.GetSproti(), 200), "no sproti");
-            var sproti = tree.GetSproti();
-            Assert.True(Until(() => SprotiAI.IsInsideTree(Zdo(sproti)) && Thought(sproti) == "", 50));
+            var (tree, sproti) = Game.PlaceTreeWithSproti(site + new Vector3(0f, 0f, 6f), 4f);
+            Assert.True(Game.Until(() => Game.IsInsideTree(sproti) && Game.ThoughtOf(sproti) == "", 1f));
             Game.Player.GetInventory().RemoveAll();
             return (tree, sproti);
         }
@@ -245,10 +229,8 @@ namespace Sproti.Tests
         // nothing on the way was worth a warning (a failed search only logs its error).
         private void TakeDown(SprotiTree tree)
         {
-            tree.GetComponent<WearNTear>().Remove();
-            Game.Frames(22, 0.1f);
-            RecipeUnlock.Forget(Game.Player);
-            Game.Player.GetInventory().RemoveAll();
+            Game.TakeDown(tree, 22, 0.1f);
+            Game.ClearPlayer();
             Assert.Empty(Game.Problems.Skip(m_problems));
         }
 
@@ -265,13 +247,7 @@ namespace Sproti.Tests
 
         // A ripe crop, as a grown plant leaves it.
         private static Pickable Crop(string prefab, SprotiTree tree, Vector3 local)
-            => Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), tree.transform.TransformPoint(local), Quaternion.identity).GetComponent<Pickable>();
-
-        private static GameObject Item(string name) => ObjectDB.instance.GetItemPrefab(name);
-
-        private static ZDO Zdo(SprotiAI sproti) => sproti.GetComponent<ZNetView>().GetZDO();
-
-        private static string Thought(SprotiAI sproti) => SprotiAI.GetThought(Zdo(sproti));
+            => Game.Spawn(prefab, tree.transform.TransformPoint(local)).GetComponent<Pickable>();
 
         private static ItemDrop[] DropsNear(SprotiTree tree)
             => ItemDrop.s_instances.Where(d => d && Utils.DistanceXZ(d.transform.position, tree.transform.position) < 15f).ToArray();
@@ -288,15 +264,5 @@ namespace Sproti.Tests
         }
 
         private static int Cultivated(SprotiTree tree) => Vertices(tree).Count(IsCultivated);
-
-        // Steps frames until the condition holds, at most the given number.
-        private static bool Until(Func<bool> condition, int frames)
-        {
-            for (int i = 0; i < frames && !condition(); i++)
-            {
-                Game.Frames(1);
-            }
-            return condition();
-        }
     }
 }

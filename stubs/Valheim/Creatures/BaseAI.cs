@@ -10,7 +10,6 @@ public class BaseAI : MonoBehaviour
     public static readonly List<BaseAI> s_instances = new List<BaseAI>();
 
     public float m_viewRange = 50f;
-    public float m_viewAngle = 90f;
     public float m_hearRange = 9999f;
     public float m_randomMoveRange = 4f;
     public bool m_canBeAlerted = true;
@@ -232,10 +231,6 @@ public class MonsterAI : BaseAI
 
 public class Tameable : MonoBehaviour
 {
-    public float m_tamingTime = 1800f;
-
-    public void Tame() => GetComponent<Character>().SetTamed(true);
-
     public string GetHoverText()
     {
         Character character = GetComponent<Character>();
@@ -245,7 +240,6 @@ public class Tameable : MonoBehaviour
 
 public class Procreation : MonoBehaviour
 {
-    public GameObject m_offspring;
 }
 
 public class LevelEffects : MonoBehaviour
@@ -254,7 +248,6 @@ public class LevelEffects : MonoBehaviour
 
 public class FootStep : MonoBehaviour
 {
-    public List<EffectList> m_effects = new List<EffectList>();
 }
 
 // What a creature leaves when it dies.
@@ -289,8 +282,7 @@ public class Pathfinding : MonoBehaviour
 {
     public enum AgentType
     {
-        Humanoid = 1, TrollSize, HugeSize, HorseSize, HumanoidNoSwim, HumanoidAvoidWater, Fish, HumanoidBig, BigFish,
-        GoblinBruteSize, HumanoidBigNoSwim, Abomination, SeekerQueen
+        Humanoid = 1, TrollSize, HugeSize, HorseSize, HumanoidNoSwim, HumanoidAvoidWater
     }
 }
 

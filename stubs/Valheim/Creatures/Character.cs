@@ -16,7 +16,6 @@ public class Character : MonoBehaviour, Hoverable
 
     public string m_name = "";
     public Faction m_faction = Faction.AnimalsVeg;
-    public bool m_boss;
     public bool m_aiSkipTarget;
     public bool m_hideHud;
     public bool m_canSwim = true;
@@ -91,7 +90,6 @@ public class Character : MonoBehaviour, Hoverable
     public virtual bool IsDead() => m_dead;
     public Faction GetFaction() => m_faction;
     public BaseAI GetBaseAI() => m_baseAI;
-    public bool IsBoss() => m_boss;
 
     public void SetTamed(bool tamed)
     {
@@ -109,7 +107,6 @@ public class Character : MonoBehaviour, Hoverable
 
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
     public void SetRun(bool run) => m_run = run;
-    public bool IsRunning() => m_run && m_moveDir.sqrMagnitude > 0f;
 
     // Faces the direction at once, turning only about the vertical axis.
     public void SetLookDir(Vector3 dir, float transitionTime = 0f)
@@ -120,10 +117,7 @@ public class Character : MonoBehaviour, Hoverable
         if (m_body) { m_body.rotation = transform.rotation; }
     }
 
-    public Vector3 GetLookDir() => transform.forward;
-    public Vector3 GetCenterPoint() => m_collider ? m_collider.bounds.center : transform.position + Vector3.up;
     public Vector3 GetHeadPoint() => m_head ? m_head.position : m_eye ? m_eye.position : transform.position + Vector3.up * 1.6f;
-    public Vector3 GetEyePoint() => m_eye ? m_eye.position : GetHeadPoint();
 
     // Hits go through the owner, who keeps the health.
     public void Damage(HitData hit)
@@ -169,7 +163,7 @@ public class HitData
     public enum HitType
     {
         Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact,
-        Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult, CinderFire, AshlandsOcean
+        Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult
     }
 
     [Serializable]
@@ -183,10 +177,8 @@ public class HitData
 
     public DamageTypes m_damage;
     public Vector3 m_point;
-    public Vector3 m_dir;
     public HitType m_hitType;
     public int m_toolTier;
-    public float m_pushForce;
     public ZDOID m_attacker = ZDOID.None;
 
     public HitData() { }

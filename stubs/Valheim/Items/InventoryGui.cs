@@ -42,7 +42,6 @@ public class InventoryGui : MonoBehaviour
         m_craftRecipe = null;
     }
 
-    public bool IsVisible() => m_visible;
     public bool IsContainerOpen() => m_currentContainer != null;
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -48,10 +48,8 @@ public class ItemDrop : MonoBehaviour
     {
         public enum ItemType
         {
-            None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7,
-            Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15,
-            Misc = 16, Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22,
-            AmmoNonEquipable = 23, Trinket = 24
+            Material = 1, Consumable = 2,
+            Misc = 16, Tool = 19
         }
 
         [Serializable]
@@ -64,7 +62,6 @@ public class ItemDrop : MonoBehaviour
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
             public float m_weight = 1f;
-            public int m_value;
             public PieceTable m_buildPieces;
         }
 

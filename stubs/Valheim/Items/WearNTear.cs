@@ -47,11 +47,6 @@ public class WearNTear : MonoBehaviour
         if (m_nview.IsValid() && m_nview.IsOwner()) Destroy(null, blockDrop);
     }
 
-    public void Damage(HitData hit)
-    {
-        if (m_nview && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Damage", hit);
-    }
-
     private void RPC_Damage(long sender, HitData hit)
     {
         if (!m_nview.IsValid() || !m_nview.IsOwner()) return;

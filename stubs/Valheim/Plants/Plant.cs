@@ -8,7 +8,7 @@ using Random = UnityEngine.Random;
 // A planted seed or sapling: checks every 10 s whether it can grow and, once its grow time is up, becomes one of its grown prefabs.
 public class Plant : MonoBehaviour, Hoverable
 {
-    public enum Status { Healthy, NoSun, NotCultivated, WrongBiome, NoSpace, TooHot, TooCold, NoAttachPiece, TooWet }
+    public enum Status { Healthy, NoSun, NotCultivated, WrongBiome, NoSpace }
 
     public string m_name = "Plant";
     public float m_growTime = 10f;
@@ -274,7 +274,7 @@ public class TreeBase : MonoBehaviour, Hoverable
     public string GetHoverName() => Localization.instance.Localize(m_name);
 }
 
-public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4, Everything = 7 }
+public enum DestructibleType { Default = 1, Tree = 2 }
 
 // A breakable object (nest, stump, rock): damage takes its health, destroying it spawns what it leaves.
 public class Destructible : MonoBehaviour
@@ -326,12 +326,8 @@ public class Destructible : MonoBehaviour
 
 public class MineRock : MonoBehaviour
 {
-    public string m_name = "";
-    public float m_health = 2f;
 }
 
 public class MineRock5 : MonoBehaviour
 {
-    public string m_name = "";
-    public float m_health = 2f;
 }

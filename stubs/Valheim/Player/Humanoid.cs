@@ -9,7 +9,6 @@ public class Humanoid : Character
 
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item == m_rightItem;
 
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
@@ -36,10 +35,8 @@ public class Skills
 {
     public enum SkillType
     {
-        None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8,
-        ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14,
-        Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Cooking = 105, Farming = 106, Crafting = 107,
-        Ride = 110, All = 999
+        None = 0,
+        Farming = 106
     }
 
     private readonly Dictionary<SkillType, float> m_raised = new Dictionary<SkillType, float>();
@@ -49,6 +46,4 @@ public class Skills
         m_raised.TryGetValue(skill, out float raised);
         m_raised[skill] = raised + factor;
     }
-
-    public float GetRaised(SkillType skill) => m_raised.TryGetValue(skill, out float raised) ? raised : 0f;
 }

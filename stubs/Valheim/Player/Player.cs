@@ -1,5 +1,5 @@
 // Stand-in for Valheim's Player: the local player, known pieces and recipes, building with a tool's
-// piece table (ghost, placement status, costs), the current crafting station, interaction and hover.
+// piece table (ghost, placement status, costs), the current crafting station, interaction.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -18,7 +18,6 @@ public class Player : Humanoid
     public static readonly List<Player> s_players = new List<Player>();
 
     public float m_maxPlaceDistance = 8f;
-    public float m_maxInteractDistance = 5f;
     public float m_placeRotation;   // degrees about the vertical axis
 
     public HashSet<string> m_knownRecipes = new HashSet<string>();   // piece names and recipe item names
@@ -29,18 +28,14 @@ public class Player : Humanoid
     public GameObject m_placementGhost;
     public PlacementStatus m_placementStatus = PlacementStatus.Invalid;
     public bool m_noPlacementCost;
-    public GameObject m_hovering;
 
     private CraftingStation m_currentStation;
     private long m_playerID;
     private string m_playerName = "";
 
-    private static int s_placeRayMask, s_interactMask;
+    private static int s_placeRayMask;
     private static int PlaceRayMask => s_placeRayMask != 0 ? s_placeRayMask : (s_placeRayMask =
         LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "vehicle"));
-    private static int InteractMask => s_interactMask != 0 ? s_interactMask : (s_interactMask =
-        LayerMask.GetMask("item", "piece", "piece_nonsolid", "Default", "static_solid", "Default_small", "character",
-            "character_net", "terrain", "vehicle"));
 
     protected override void Awake()
     {
@@ -374,23 +369,4 @@ public class Player : Humanoid
         Interactable interactable = go ? go.GetComponentInParent<Interactable>() : null;
         return interactable != null && interactable.Interact(this, hold, alt);
     }
-
-    // The nearest object the camera's forward ray meets within reach, other than the player.
-    public void UpdateHover()
-    {
-        m_hovering = null;
-        Transform eye = GameCamera.instance ? GameCamera.instance.transform : transform;
-        float best = float.MaxValue;
-        foreach (RaycastHit hit in Physics.RaycastAll(eye.position, eye.forward, 50f, InteractMask))
-        {
-            if (hit.distance < best && !hit.collider.transform.IsChildOf(transform)
-                && Vector3.Distance(hit.point, transform.position) < m_maxInteractDistance)
-            {
-                best = hit.distance;
-                m_hovering = hit.collider.gameObject;
-            }
-        }
-    }
-
-    public GameObject GetHoverObject() => m_hovering;
 }

@@ -195,9 +195,6 @@ public class Chat : MonoBehaviour
     public void ClearNpcText(GameObject talker) => m_npcTexts.RemoveAll(text => text.m_go == talker);
     public NpcText FindNpcText(GameObject talker) => m_npcTexts.Find(text => text.m_go == talker);
 
-    public void SendPing(Vector3 position) =>
-        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "ChatMessage", position, (int)Talker.Type.Ping, UserInfo.GetLocalUser(), "");
-
     // A sender has one text of a type in the world at a time.
     public void RPC_ChatMessage(long sender, Vector3 position, int type, UserInfo userInfo, string text)
     {

@@ -76,12 +76,10 @@ public class ZDO
     public void Set(int hash, Vector3 value) => m_values[hash] = value;
     public void Set(KeyValuePair<int, int> hashPair, ZDOID id) => m_values[hashPair.Key] = id;
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, ZDOID id) => Set(GetHashZDOID(name), id);
 
     private T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out object value) && value is T t ? t : defaultValue;
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
@@ -92,7 +90,6 @@ public class ZDO
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
     public ZDOID GetZDOID(KeyValuePair<int, int> hashPair) => Get(hashPair.Key, ZDOID.None);
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
@@ -106,11 +103,7 @@ public static class ZDOExtraData
 {
     public enum ConnectionType
     {
-        None = 0,
-        Portal = 1,
-        SyncTransform = 2,
-        Spawned = 3,
-        Target = 16
+        Spawned = 3
     }
 }
 
@@ -199,41 +192,26 @@ public class ZPackage
     }
 
     public void Write(int data) => m_writer.Write(data);
-    public void Write(uint data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
-    public void Write(ZDOID id)
-    {
-        Write(id.UserID);
-        Write(id.ID);
-    }
     public void Write(Vector3 v)
     {
         Write(v.x);
         Write(v.y);
         Write(v.z);
     }
-    public void Write(byte[] array)
-    {
-        Write(array.Length);
-        m_writer.Write(array);
-    }
 
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
-    public ZDOID ReadZDOID() => new ZDOID(ReadLong(), ReadUInt());
     public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-    public byte[] ReadByteArray() => m_reader.ReadBytes(ReadInt());
 
     public byte[] GetArray() => m_stream.ToArray();
     public string GetBase64() => Convert.ToBase64String(GetArray());
-    public void SetPos(int pos) => m_stream.Position = pos;
 }
 
 // RPCs by name to a peer. Every peer's handlers are here: the handler runs at once, as the peer it is
@@ -253,7 +231,6 @@ public class ZRoutedRpc
 
     public long GetServerPeerID() => m_serverPeerID;
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;

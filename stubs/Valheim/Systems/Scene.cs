@@ -15,7 +15,6 @@ public class ZNetView : MonoBehaviour
     internal static ZDO s_initZDO;
 
     public bool m_persistent = true;
-    public bool m_distant;
     public bool m_syncInitialScale;
     private ZDO m_zdo;
     private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
@@ -62,7 +61,6 @@ public class ZNetView : MonoBehaviour
     public void ResetZDO() => m_zdo = null;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
     public string GetPrefabName() => Utils.GetPrefabName(gameObject);
 
     public void ClaimOwnership()
@@ -86,9 +84,7 @@ public class ZNetView : MonoBehaviour
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = f;
     public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     // Without a target the call goes to the object's owner, as the game sends it.
@@ -268,6 +264,7 @@ public class Game : MonoBehaviour
         {
             GameCamera.instance.Follow();
         }
+        Debug.Log("Game started: " + player.GetPlayerName() + " spawned at " + spawnPoint);
         return player;
     }
 
@@ -309,9 +306,6 @@ public class ObjectDB : MonoBehaviour
 
     public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
     public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out GameObject item) ? item : null;
-
-    public Recipe GetRecipe(ItemDrop.ItemData item) =>
-        m_recipes.FirstOrDefault(recipe => recipe.m_item && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
 
 // Builds the game scene as the game loads a world, runs its first frame and spawns the local player at the origin.

@@ -45,29 +45,8 @@ public static class StringExtensionMethods
 
 public enum GlobalKeys
 {
-    PlayerDamage,
-    EnemyDamage,
-    WorldLevel,
-    EventRate,
-    ResourceRate,
-    SkillGainRate,
-    SkillReductionRate,
-    PlayerEvents,
-    Fire,
-    DeathKeepEquip,
-    DeathDeleteItems,
-    DeathSkillsReset,
     NoBuildCost,
-    NoCraftCost,
-    AllPiecesUnlocked,
-    NoWorkbench,
-    AllRecipesUnlocked,
-    PassiveMobs,
-    NoMap,
-    NoPortals,
-    NoBossPortals,
-    DungeonBuild,
-    TeleportAll
+    NoCraftCost
 }
 
 // Effects made together: each enabled prefab instantiated at the point.
@@ -81,8 +60,6 @@ public class EffectList
         public bool m_enabled = true;
         public int m_variant = -1;
         public bool m_attach;
-        public bool m_inheritParentRotation;
-        public bool m_inheritParentScale;
         public bool m_scale;
     }
 
@@ -115,9 +92,6 @@ public class EffectList
 // A sound; it plays nothing, keeps its volume and pitch and removes itself after m_lifetime.
 public class ZSFX : MonoBehaviour
 {
-    public float m_vol = 1f;
-    public float m_minPitch = 1f;
-    public float m_maxPitch = 1f;
     public float m_lifetime = 2f;
     private float m_volumeModifier = 1f;
     private float m_pitchModifier = 1f;
@@ -139,6 +113,4 @@ public class ZSFX : MonoBehaviour
 
 public class CamShaker : MonoBehaviour
 {
-    public float m_strength = 1f;
-    public float m_range = 50f;
 }

@@ -22,8 +22,6 @@ public struct Vector2s : IEquatable<Vector2s>
     public bool Equals(Vector2s other) => x == other.x && y == other.y;
     public override bool Equals(object obj) => obj is Vector2s other && Equals(other);
     public override int GetHashCode() => (x << 16) ^ (ushort)y;
-    public static bool operator ==(Vector2s a, Vector2s b) => a.Equals(b);
-    public static bool operator !=(Vector2s a, Vector2s b) => !a.Equals(b);
     public override string ToString() => "(" + x + ", " + y + ")";
 }
 
@@ -140,9 +138,7 @@ public class TerrainModifier : MonoBehaviour
     {
         Dirt,
         Cultivate,
-        Paved,
-        Reset,
-        ClearVegetation
+        Paved
     }
 }
 
@@ -153,7 +149,6 @@ public class Heightmap : MonoBehaviour
     [Flags]
     public enum Biome
     {
-        None = 0,
         Meadows = 1,
         Swamp = 2,
         Mountain = 4,
@@ -161,9 +156,7 @@ public class Heightmap : MonoBehaviour
         Plains = 16,
         AshLands = 32,
         DeepNorth = 64,
-        Ocean = 256,
-        Mistlands = 512,
-        All = 895
+        Mistlands = 512
     }
 
     public static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
@@ -191,14 +184,7 @@ public class Heightmap : MonoBehaviour
         return Biome.Meadows;
     }
 
-    public static bool GetHeight(Vector3 worldPos, out float height)
-    {
-        height = ZoneSystem.instance.m_groundHeight;
-        return FindHeightmap(worldPos);
-    }
-
     public Biome GetBiome(Vector3 point) => FindBiome(point);
-    public float GetHeight(Vector3 worldPos) => ZoneSystem.instance.m_groundHeight;
 
     public bool IsPointInside(Vector3 point, float radius = 0f)
     {
@@ -212,7 +198,6 @@ public class Heightmap : MonoBehaviour
 
     public Color GetPaintMask(Vector3 worldPos) => s_paintMask.TryGetValue(WorldToVertex(worldPos), out Color paint) ? paint : Color.clear;
     public bool IsCultivated(Vector3 worldPos) => GetPaintMask(worldPos).g > 0.5f;
-    public bool IsPaved(Vector3 worldPos) => GetPaintMask(worldPos).b > 0.5f;
 
     // Paints every loaded vertex within the radius toward the paint type's colour, by strength (1 = fully).
     public static void Paint(Vector3 worldPos, float radius, TerrainModifier.PaintType type, float strength)
@@ -247,14 +232,9 @@ public class TerrainOp : MonoBehaviour
     public class Settings
     {
         public bool m_level;
-        public float m_levelRadius = 2f;
         public bool m_raise;
-        public float m_raiseRadius = 2f;
-        public float m_raiseDelta;
         public bool m_smooth;
-        public float m_smoothRadius = 2f;
         public bool m_paintCleared = true;
-        public bool m_paintHeightCheck;
         public TerrainModifier.PaintType m_paintType;
         public float m_paintRadius = 2f;
         public float m_paintStrength = 1f;
@@ -325,35 +305,13 @@ public class PrivateArea : MonoBehaviour
 
     public bool IsEnabled() => m_nview && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_enabled);
 
-    public void SetEnabled(bool enabled)
-    {
-        if (m_nview && m_nview.IsValid())
-        {
-            m_nview.GetZDO().Set(ZDOVars.s_enabled, enabled);
-        }
-    }
-
     public bool IsInside(Vector3 point, float radius) => Utils.DistanceXZ(transform.position, point) < m_radius + radius;
     public bool IsPermitted(long playerID) => m_permitted.Contains(playerID);
-    public void AddPermitted(long playerID) => m_permitted.Add(playerID);
     public bool HaveLocalAccess() => Player.m_localPlayer && (m_piece && m_piece.GetCreator() == Player.m_localPlayer.GetPlayerID() || IsPermitted(Player.m_localPlayer.GetPlayerID()));
 
     // Whether the local player may build or use things at the point.
     public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false) =>
         !m_allAreas.Any(area => area && area.IsEnabled() && area.IsInside(point, radius) && !area.HaveLocalAccess());
-
-    // Places an enabled ward of the creator (for tests).
-    public static PrivateArea Create(Vector3 position, float radius, long creator, bool enabled = true)
-    {
-        GameObject go = new GameObject("guard_stone");
-        go.transform.position = position;
-        go.AddComponent<ZNetView>();
-        go.AddComponent<Piece>().SetCreator(creator);
-        PrivateArea area = go.AddComponent<PrivateArea>();
-        area.m_radius = radius;
-        area.SetEnabled(enabled);
-        return area;
-    }
 }
 
 public class ShieldGenerator : MonoBehaviour
@@ -402,14 +360,7 @@ public class EffectArea : MonoBehaviour
     public enum Type
     {
         None = 0,
-        Heat = 1,
-        Fire = 2,
-        PlayerBase = 4,
-        Burning = 8,
-        Teleport = 16,
-        NoMonsters = 32,
-        WarmCozyArea = 64,
-        PrivateProperty = 128
+        PlayerBase = 4
     }
 
     public Type m_type = Type.None;
@@ -461,10 +412,8 @@ public class ClutterSystem : MonoBehaviour
     public class Clutter
     {
         public string m_name = "";
-        public bool m_enabled = true;
         public Heightmap.Biome m_biome;
         public GameObject m_prefab;
-        public int m_amount = 80;
     }
 
     public static ClutterSystem instance;
@@ -477,5 +426,4 @@ public class InstanceRenderer : MonoBehaviour
 {
     public Mesh m_mesh;
     public Material m_material;
-    public Vector3 m_scale = Vector3.one;
 }
