@@ -87,6 +87,7 @@ namespace Jotunn.Configs
         public string CraftingStation;
         public RequirementConfig[] Requirements = new RequirementConfig[0];
 
+        // An item's costs are recoverable, as the game's own recipe requirements are.
         public void AddRequirement(string item, int amount, int amountPerLevel = 0) =>
             Requirements = Requirements.Append(new RequirementConfig(item, amount, amountPerLevel, true)).ToArray();
 
