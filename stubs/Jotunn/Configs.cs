@@ -37,14 +37,16 @@ namespace Jotunn.Configs
         internal static Piece.Requirement[] Resolve(IEnumerable<RequirementConfig> requirements) =>
             requirements.Select(r => r.GetRequirement()).Where(r => r != null).ToArray();
 
+        // The named station's prefab; callers pass a name only when the config sets one.
         internal static CraftingStation Station(string name)
         {
-            GameObject prefab = string.IsNullOrEmpty(name) ? null : PrefabManager.Instance.GetPrefab(name);
-            if (!string.IsNullOrEmpty(name) && !prefab)
+            GameObject prefab = PrefabManager.Instance.GetPrefab(name);
+            if (!prefab)
             {
                 Logger.LogWarning($"crafting station {name} not found");
+                return null;
             }
-            return prefab ? prefab.GetComponent<CraftingStation>() : null;
+            return prefab.GetComponent<CraftingStation>();
         }
     }
 

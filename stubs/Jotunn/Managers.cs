@@ -130,29 +130,34 @@ namespace Jotunn.Managers
         public void AddPiece(CustomPiece customPiece)
         {
             m_pieces.Add(customPiece);
-            Register();
+            Register(customPiece);
         }
 
-        /// <summary>Each piece with its config's costs and station resolved, into ZNetScene and its piece table.</summary>
         internal void Register()
+        {
+            foreach (CustomPiece piece in m_pieces)
+            {
+                Register(piece);
+            }
+        }
+
+        /// <summary>The piece with its config's costs and station resolved, into ZNetScene and its piece table.</summary>
+        private static void Register(CustomPiece piece)
         {
             if (!ZNetScene.instance || !ObjectDB.instance)
             {
                 return;
             }
-            foreach (CustomPiece piece in m_pieces)
+            piece.Config.Apply(piece.Piece);
+            PrefabManager.Register(piece.PiecePrefab);
+            PieceTable table = FindTable(piece.Config.PieceTable);
+            if (!table)
             {
-                piece.Config.Apply(piece.Piece);
-                PrefabManager.Register(piece.PiecePrefab);
-                PieceTable table = FindTable(piece.Config.PieceTable);
-                if (!table)
-                {
-                    Logger.LogWarning($"piece table {piece.Config.PieceTable} of {piece.PiecePrefab.name} not found");
-                }
-                else if (!table.m_pieces.Contains(piece.PiecePrefab))
-                {
-                    table.m_pieces.Add(piece.PiecePrefab);
-                }
+                Logger.LogWarning($"piece table {piece.Config.PieceTable} of {piece.PiecePrefab.name} not found");
+            }
+            else if (!table.m_pieces.Contains(piece.PiecePrefab))
+            {
+                table.m_pieces.Add(piece.PiecePrefab);
             }
         }
 
@@ -172,31 +177,36 @@ namespace Jotunn.Managers
         public void AddItem(CustomItem customItem)
         {
             m_items.Add(customItem);
-            Register();
+            Register(customItem);
         }
 
-        /// <summary>Each item into ObjectDB and ZNetScene, its recipe resolved into ObjectDB.</summary>
         internal void Register()
+        {
+            foreach (CustomItem item in m_items)
+            {
+                Register(item);
+            }
+        }
+
+        /// <summary>The item into ObjectDB and ZNetScene, its recipe resolved into ObjectDB.</summary>
+        private static void Register(CustomItem item)
         {
             ObjectDB db = ObjectDB.instance;
             if (!db || !ZNetScene.instance)
             {
                 return;
             }
-            foreach (CustomItem item in m_items)
+            if (!db.m_items.Contains(item.ItemPrefab))
             {
-                if (!db.m_items.Contains(item.ItemPrefab))
+                db.m_items.Add(item.ItemPrefab);
+            }
+            PrefabManager.Register(item.ItemPrefab);
+            if (item.Recipe != null)
+            {
+                item.Recipe.Config.Apply(item.Recipe.Recipe);
+                if (!db.m_recipes.Contains(item.Recipe.Recipe))
                 {
-                    db.m_items.Add(item.ItemPrefab);
-                }
-                PrefabManager.Register(item.ItemPrefab);
-                if (item.Recipe != null)
-                {
-                    item.Recipe.Config.Apply(item.Recipe.Recipe);
-                    if (!db.m_recipes.Contains(item.Recipe.Recipe))
-                    {
-                        db.m_recipes.Add(item.Recipe.Recipe);
-                    }
+                    db.m_recipes.Add(item.Recipe.Recipe);
                 }
             }
         }

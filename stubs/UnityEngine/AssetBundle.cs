@@ -90,8 +90,9 @@ public sealed class AssetBundle : Object
             return;
         }
         var c = go.AddComponent(type);
-        var mesh = go.GetComponent<MeshFilter>()?.sharedMesh ?? Cube(go.name);
         if (c is Renderer r) r.sharedMaterial = MaterialNamed(spec.Length > 1 ? spec[1] : "Default-Material");
+        if (!(c is MeshFilter || c is SkinnedMeshRenderer || c is MeshCollider)) return;
+        var mesh = go.GetComponent<MeshFilter>()?.sharedMesh ?? Cube(go.name);
         if (c is MeshFilter mf) mf.sharedMesh = mesh;
         if (c is SkinnedMeshRenderer smr) smr.sharedMesh = mesh;
         if (c is MeshCollider mc) mc.sharedMesh = mesh;

@@ -49,9 +49,10 @@ public static class EngineLoop
             else if (r.Ready()) r.Advance();
         }
         Run(frame, "LateUpdate");
-        for (int pass = 0; pass < 8 && s_destroyQueue.Any(Due); pass++)
+        for (int pass = 0; pass < 8; pass++)
         {
             var due = s_destroyQueue.Where(Due).ToArray();
+            if (due.Length == 0) break;
             s_destroyQueue.RemoveAll(Due);
             foreach (var d in due) Object.DestroyImmediate(d.obj);
         }
@@ -193,11 +194,7 @@ internal static class Cloner
         root.name = src.name + "(Clone)";
         foreach (var pair in map.Where(p => p.Key is Component).ToArray()) CopyFields(pair.Key, pair.Value, map);
         var t = root.transform;
-        if (parent)
-        {
-            t.m_parent = parent;
-            parent.m_children.Add(t);
-        }
+        if (parent) t.AttachTo(parent);
         if (world) t.SetPositionAndRotation(pos, rot);
         else (t.m_localPosition, t.localRotation) = (pos, rot);
         if (root.activeInHierarchy) root.ActivationChanged(true);
@@ -219,9 +216,7 @@ internal static class Cloner
         }
         foreach (var ch in src.transform.m_children)
         {
-            var child = CloneTree(ch.gameObject, map);
-            child.transform.m_parent = go.transform;
-            go.transform.m_children.Add(child.transform);
+            CloneTree(ch.gameObject, map).transform.AttachTo(go.transform);
         }
         return go;
     }

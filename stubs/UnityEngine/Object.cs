@@ -70,11 +70,7 @@ public class Object
     }
     public static Object Instantiate(Object original)
     {
-        if (original is GameObject || original is Component)
-        {
-            var t = Cloner.Root(original).transform;
-            return Cloner.Clone(original, null, t.position, t.rotation, true);
-        }
+        if (original is GameObject || original is Component) return Instantiate(original, (Transform)null, true);
         if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
         var copy = original.CloneAsset();
         copy.name = original.name + "(Clone)";

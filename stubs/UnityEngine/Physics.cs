@@ -139,19 +139,21 @@ public abstract class BoxShapeCollider : Collider
 
     internal override Vector3 Closest(Vector3 p)
     {
-        var q = Quaternion.Inverse(transform.rotation) * (p - C);
-        var e = Half;
-        return C + transform.rotation * new Vector3(Mathf.Clamp(q.x, -e.x, e.x), Mathf.Clamp(q.y, -e.y, e.y), Mathf.Clamp(q.z, -e.z, e.z));
+        Vector3 c = C, e = Half;
+        var rot = transform.rotation;
+        var q = Quaternion.Inverse(rot) * (p - c);
+        return c + rot * new Vector3(Mathf.Clamp(q.x, -e.x, e.x), Mathf.Clamp(q.y, -e.y, e.y), Mathf.Clamp(q.z, -e.z, e.z));
     }
     public override Bounds bounds
     {
         get
         {
-            var b = new Bounds(C, Vector3.zero);
-            var e = Half;
+            Vector3 c = C, e = Half;
+            var rot = transform.rotation;
+            var b = new Bounds(c, Vector3.zero);
             for (int i = 0; i < 8; i++)
             {
-                b.Encapsulate(C + transform.rotation * Vector3.Scale(e, new Vector3((i & 1) * 2 - 1, (i & 2) - 1, (i & 4) / 2 - 1)));
+                b.Encapsulate(c + rot * Vector3.Scale(e, new Vector3((i & 1) * 2 - 1, (i & 2) - 1, (i & 4) / 2 - 1)));
             }
             return b;
         }

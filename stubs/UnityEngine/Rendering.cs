@@ -233,7 +233,6 @@ public sealed class MeshFilter : Component
 public class Renderer : Component
 {
     Material[] m_materials = new Material[0];
-    [NonSerialized] bool[] m_instanced;
     [NonSerialized] MaterialPropertyBlock m_block;
     public int sortingOrder { get; set; }
 
@@ -245,7 +244,7 @@ public class Renderer : Component
     public Material[] sharedMaterials
     {
         get => (Material[])m_materials.Clone();
-        set => (m_materials, m_instanced) = ((Material[])value.Clone(), null);
+        set => m_materials = (Material[])value.Clone();
     }
 
     public void SetPropertyBlock(MaterialPropertyBlock properties)

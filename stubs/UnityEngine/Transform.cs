@@ -41,8 +41,7 @@ public class Transform : Component, IEnumerable
         Quaternion rot = rotation;
         bool was = gameObject.activeInHierarchy;
         DetachFromParent();
-        m_parent = p;
-        p?.m_children.Add(this);
+        AttachTo(p);
         if (worldPositionStays)
         {
             (position, rotation) = (pos, rot);
@@ -55,6 +54,12 @@ public class Transform : Component, IEnumerable
     {
         m_parent?.m_children.Remove(this);
         m_parent = null;
+    }
+    // Links the hierarchy only: no placement kept, no activation messages.
+    internal void AttachTo(Transform p)
+    {
+        m_parent = p;
+        p?.m_children.Add(this);
     }
 
     public Vector3 localPosition
@@ -109,8 +114,13 @@ public class Transform : Component, IEnumerable
         => Div(Quaternion.Inverse(m_localRotation) * (m_parent == null ? v : m_parent.InverseTransformVector(v)), m_localScale);
 
     public Matrix4x4 localToWorldMatrix
-        => m_parent == null ? Matrix4x4.TRS(m_localPosition, m_localRotation, m_localScale)
-            : m_parent.localToWorldMatrix * Matrix4x4.TRS(m_localPosition, m_localRotation, m_localScale);
+    {
+        get
+        {
+            var local = Matrix4x4.TRS(m_localPosition, m_localRotation, m_localScale);
+            return m_parent == null ? local : m_parent.localToWorldMatrix * local;
+        }
+    }
     public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 }
 

@@ -317,7 +317,7 @@ public static class VanillaContent
     private static GameObject Planted(string name, string token, ItemDrop seed, Heightmap.Biome biome, float radius, GameObject grown)
     {
         GameObject go = Prefab(name, "piece_nonsolid");
-        Piece piece = Pieces(go, token, (seed, 1));
+        Pieces(go, token, (seed, 1));
         Plant plant = go.AddComponent<Plant>();
         plant.m_name = token;
         plant.m_biome = biome;
@@ -370,10 +370,7 @@ public static class VanillaContent
         tree.m_stubPrefab = stub;
         tree.m_trunk = Part(go, "trunk", "bark", name.ToLowerInvariant() + "_bark");
         tree.m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData { m_item = wood.gameObject, m_stackMin = 5, m_stackMax = 10, m_weight = 1f });
-        CapsuleCollider trunk = Node(go, "trunk").AddComponent<CapsuleCollider>();
-        trunk.radius = 0.5f;
-        trunk.height = 10f;
-        trunk.center = new Vector3(0f, 5f, 0f);
+        Capsule(tree.m_trunk, 0.5f, 10f);
         return go;
     }
 

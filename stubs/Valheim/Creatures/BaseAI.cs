@@ -134,12 +134,15 @@ public class BaseAI : MonoBehaviour
     public Character FindNearest(Func<Character, bool> filter)
     {
         Character best = null;
+        float bestDistance = 0f;
         foreach (Character other in Character.s_characters)
         {
             if (other == m_character || other.m_aiSkipTarget || other.IsDead() || !filter(other) || !CanSenseTarget(other)) { continue; }
-            if (!best || Vector3.Distance(other.transform.position, transform.position) < Vector3.Distance(best.transform.position, transform.position))
+            float distance = Vector3.Distance(other.transform.position, transform.position);
+            if (!best || distance < bestDistance)
             {
                 best = other;
+                bestDistance = distance;
             }
         }
         return best;
@@ -173,9 +176,9 @@ public class AnimalAI : BaseAI
     {
         if (!base.UpdateAI(dt)) { return false; }
         Character threat = FindNearest(other => other.m_faction != m_character.m_faction);
-        if (threat) { SetAlerted(true); }
-        if (threat && IsAlerted())
+        if (threat)
         {
+            SetAlerted(true);
             Vector3 away = transform.position - threat.transform.position;
             MoveTo(dt, transform.position + away.normalized * 10f, 0f, true);
         }

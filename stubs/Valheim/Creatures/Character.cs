@@ -51,8 +51,6 @@ public class Character : MonoBehaviour, Hoverable
         }
     }
 
-    protected virtual void Start() { }
-
     protected virtual void OnDestroy()
     {
         s_characters.Remove(this);

@@ -20,7 +20,6 @@ public class InventoryGui : MonoBehaviour
     public Recipe m_craftRecipe;
     public string m_recipeTooltip = "";
 
-    private bool m_visible;
     private float m_craftTimer = -1f;
     private List<Recipe> m_recipes = new List<Recipe>();
 
@@ -47,7 +46,6 @@ public class InventoryGui : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(Container container, int activeGroup = 1)
     {
-        m_visible = true;
         if (container && container != m_currentContainer)
         {
             CloseContainer();
@@ -60,7 +58,6 @@ public class InventoryGui : MonoBehaviour
 
     public void Hide()
     {
-        m_visible = false;
         m_craftTimer = -1f;
         CloseContainer();
         if (Player.m_localPlayer) Player.m_localPlayer.SetCraftingStation(null);

@@ -43,6 +43,22 @@ public class ItemDrop : MonoBehaviour
         return drop;
     }
 
+    // New drops of the prefab together holding the amount, each at most a full stack, each at its own point.
+    internal static List<ItemDrop> DropStacks(GameObject prefab, int amount, Func<Vector3> position)
+    {
+        List<ItemDrop> drops = new List<ItemDrop>();
+        while (prefab && amount > 0)
+        {
+            ItemDrop drop = Instantiate(prefab, position(), Quaternion.identity).GetComponent<ItemDrop>();
+            int stack = Mathf.Min(amount, Mathf.Max(1, drop.m_itemData.m_shared.m_maxStackSize));
+            drop.SetStack(stack);
+            OnCreateNew(drop);
+            amount -= stack;
+            drops.Add(drop);
+        }
+        return drops;
+    }
+
     [Serializable]
     public class ItemData
     {

@@ -76,14 +76,10 @@ public class Piece : MonoBehaviour
         foreach (Requirement requirement in m_resources)
         {
             if (!requirement.m_resItem || !requirement.m_recover) continue;
-            int left = IsPlacedByPlayer() ? requirement.m_amount : Mathf.Max(1, requirement.m_amount / 3);
-            while (left > 0)
+            int amount = IsPlacedByPlayer() ? requirement.m_amount : Mathf.Max(1, requirement.m_amount / 3);
+            foreach (ItemDrop drop in ItemDrop.DropStacks(requirement.m_resItem.gameObject, amount, () => position))
             {
-                ItemDrop drop = Instantiate(requirement.m_resItem.gameObject, position, Quaternion.identity).GetComponent<ItemDrop>();
-                drop.SetStack(Mathf.Min(left, drop.m_itemData.m_shared.m_maxStackSize));
-                ItemDrop.OnCreateNew(drop);
                 drop.m_itemData.m_cheated = cheated;
-                left -= drop.m_itemData.m_stack;
             }
         }
     }

@@ -170,15 +170,7 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     // The amount in stacks the item holds at most, each a drop of its own.
     private void Drop(GameObject prefab, int amount)
     {
-        while (prefab && amount > 0)
-        {
-            Vector3 position = transform.position + Vector3.up * m_spawnOffset + Random.insideUnitSphere * 0.2f;
-            ItemDrop drop = Instantiate(prefab, position, Quaternion.identity).GetComponent<ItemDrop>();
-            int stack = Mathf.Min(amount, Mathf.Max(1, drop.m_itemData.m_shared.m_maxStackSize));
-            drop.SetStack(stack);
-            ItemDrop.OnCreateNew(drop);
-            amount -= stack;
-        }
+        ItemDrop.DropStacks(prefab, amount, () => transform.position + Vector3.up * m_spawnOffset + Random.insideUnitSphere * 0.2f);
     }
 
     private void RPC_SetPicked(long sender, bool picked) => SetPicked(picked);

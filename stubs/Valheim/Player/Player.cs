@@ -33,9 +33,8 @@ public class Player : Humanoid
     private long m_playerID;
     private string m_playerName = "";
 
-    private static int s_placeRayMask;
-    private static int PlaceRayMask => s_placeRayMask != 0 ? s_placeRayMask : (s_placeRayMask =
-        LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "vehicle"));
+    private static readonly int s_placeRayMask =
+        LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "vehicle");
 
     protected override void Awake()
     {
@@ -223,7 +222,7 @@ public class Player : Humanoid
             return;
         }
         Transform eye = GameCamera.instance ? GameCamera.instance.transform : transform;
-        if (!Physics.Raycast(eye.position, eye.forward, out RaycastHit hit, 50f, PlaceRayMask)
+        if (!Physics.Raycast(eye.position, eye.forward, out RaycastHit hit, 50f, s_placeRayMask)
             || Vector3.Distance(hit.point, transform.position) > m_maxPlaceDistance)
         {
             m_placementStatus = PlacementStatus.NoRayHits;

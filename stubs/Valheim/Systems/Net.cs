@@ -247,22 +247,15 @@ public class ZRoutedRpc
         {
             return;
         }
-        ZDOMan zdoMan = ZDOMan.instance;
-        long sender = zdoMan.m_sessionID;
-        zdoMan.m_sessionID = targetPeerID == Everybody ? sender : targetPeerID;
-        try
-        {
-            Deliver(f, parameters, sender);
-        }
-        finally
-        {
-            zdoMan.m_sessionID = sender;
-        }
+        Deliver(f, parameters, targetPeerID);
     }
 
-    // Calls a handler as the receiving peer would: a package arrives unread, numbers in the handler's types.
-    internal static void Deliver(Delegate f, object[] parameters, long sender)
+    // Calls a handler as the receiving peer would: as that peer (Everybody: as this one), with the calling
+    // session as sender; a package arrives unread, numbers in the handler's types.
+    internal static void Deliver(Delegate f, object[] parameters, long targetPeerID)
     {
+        ZDOMan zdoMan = ZDOMan.instance;
+        long sender = zdoMan.m_sessionID;
         Type[] types = f.GetType().GetGenericArguments();
         object[] args = new object[types.Length];
         args[0] = sender;
@@ -272,6 +265,7 @@ public class ZRoutedRpc
             args[i] = value is ZPackage package ? new ZPackage(package.GetArray())
                 : value is IConvertible && !types[i].IsInstanceOfType(value) ? Convert.ChangeType(value, types[i]) : value;
         }
+        zdoMan.m_sessionID = targetPeerID == Everybody ? sender : targetPeerID;
         try
         {
             f.DynamicInvoke(args);
@@ -279,6 +273,10 @@ public class ZRoutedRpc
         catch (TargetInvocationException e)
         {
             ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+        }
+        finally
+        {
+            zdoMan.m_sessionID = sender;
         }
     }
 }

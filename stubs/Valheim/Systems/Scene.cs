@@ -96,17 +96,7 @@ public class ZNetView : MonoBehaviour
     {
         if (IsValid() && m_functions.TryGetValue(method.GetStableHashCode(), out Delegate f))
         {
-            ZDOMan zdoMan = ZDOMan.instance;
-            long sender = zdoMan.m_sessionID;
-            zdoMan.m_sessionID = targetID == Everybody ? sender : targetID;
-            try
-            {
-                ZRoutedRpc.Deliver(f, parameters, sender);
-            }
-            finally
-            {
-                zdoMan.m_sessionID = sender;
-            }
+            ZRoutedRpc.Deliver(f, parameters, targetID);
         }
     }
 }
@@ -116,7 +106,6 @@ public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
-    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     public readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     public readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
@@ -124,7 +113,7 @@ public class ZNetScene : MonoBehaviour
     public void Awake()
     {
         instance = this;
-        foreach (GameObject prefab in m_prefabs.Concat(m_nonNetViewPrefabs).Where(prefab => prefab))
+        foreach (GameObject prefab in m_prefabs.Where(prefab => prefab))
         {
             m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
         }
@@ -235,8 +224,6 @@ public class Game : MonoBehaviour
     public static int m_worldLevel;
     public static float m_resourceRate = 1f;
     public PlayerProfile m_playerProfile = new PlayerProfile("Viking", 1000L);
-    public Vector3 m_spawnPoint;
-    public bool m_started;
 
     private void Awake() => instance = this;
 
@@ -244,8 +231,6 @@ public class Game : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start()
     {
-        m_started = true;
-        ZoneSystem.instance.UpdateZones(m_spawnPoint);
     }
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
@@ -253,7 +238,6 @@ public class Game : MonoBehaviour
     // Puts the local player on the ground at the point.
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
-        m_spawnPoint = spawnPoint;
         ZoneSystem.instance.UpdateZones(spawnPoint);
         spawnPoint.y = ZoneSystem.instance.GetGroundHeight(spawnPoint);
         Player player = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), spawnPoint, Quaternion.identity).GetComponent<Player>();
