@@ -189,9 +189,9 @@ namespace Sproti
       var words = (thought == Think) || (thought == Fear);
       m_text.text = words ? thought : string.Empty;
       m_text.color = (thought == Fear) ? FearColor : ThinkColor;
-      words &= TextReady();
-      m_text.gameObject.SetActive(words);
-      m_textGlow.gameObject.SetActive(words);
+      var ready = words && TextReady();
+      m_text.gameObject.SetActive(ready);
+      m_textGlow.gameObject.SetActive(ready);
 
       var planting = thought.StartsWith(PlantPrefix, StringComparison.Ordinal);
       var harvesting = thought.StartsWith(HarvestPrefix, StringComparison.Ordinal);

@@ -393,14 +393,15 @@ namespace Sproti
                 {
                     var game = FindMaterial(spec);
                     if (!game) Sproti.Log.LogWarning($"house material {old.name}: texture {spec.texture} not found, left without texture");
-                    bool bark = old.name.StartsWith(BarkMaterial);   // the wall shell, tinted to warm bark
+                    bool bark = old.name.StartsWith(BarkMaterial);   // the bark materials, on the template's own maps
+                    bool shell = old.name == BarkMaterial;           // the wall shell, tinted to warm bark
                     mat = new Material(template) { name = old.name };
                     var texture = game ? game.GetTexture(spec.field) : null;
-                    mat.mainTexture = bark && texture && SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Null
+                    mat.mainTexture = shell && texture && SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Null
                         ? TintedBark(texture) : texture;
                     mat.mainTextureScale = old.mainTextureScale;
                     mat.mainTextureOffset = old.mainTextureOffset;
-                    mat.color = bark ? Color.white : old.color;
+                    mat.color = shell ? Color.white : old.color;
                     mat.SetFloat("_Glossiness", old.GetFloat("_Glossiness"));
                     mat.SetFloat("_Metallic", old.GetFloat("_Metallic"));
                     if (!bark) { mat.SetTexture("_BumpMap", null); mat.DisableKeyword("_NORMALMAP"); }   // no matching maps exist
