@@ -198,7 +198,7 @@ internal class TreeChest : MonoBehaviour
         {
             return;
         }
-        if ((bool)SprotiTree.FindAt(TreePosition))
+        if (SprotiTree.FindAt(TreePosition))
         {
             m_treeMissing = false;
             return;

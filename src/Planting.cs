@@ -209,7 +209,7 @@ namespace Sproti
         Vector3 pos = candidate.Position;
         Vector3 local = tree.transform.InverseTransformPoint(pos);
         bool blockedSpot = SprotiHouse.OnPath(local, plant.m_growRadius) || SprotiHouse.NearChest(local, plant.m_growRadius)
-          || System.Linq.Enumerable.Any(spots, s => Utils.DistanceXZ(s, pos) < spacing);
+          || spots.Any(s => Utils.DistanceXZ(s, pos) < spacing);
         if (!blockedSpot && neighbours.Exists(n => Utils.DistanceXZ(n.Position, pos) < n.Spacing))
           blockedSpot = true;
         if (!blockedSpot)
@@ -342,8 +342,8 @@ namespace Sproti
     private static bool CanGrowAt(Piece piece, Plant plant, Heightmap heightmap, Vector3 pos, float maxGrowRadius, Transform ignore = null)
     {
       WaterVolume volume = null;
-      if (piece.m_onlyInBiome != (Heightmap.Biome)0
-        && (Heightmap.FindBiome(pos) & piece.m_onlyInBiome) == (Heightmap.Biome)0) return false;
+      if (piece.m_onlyInBiome != 0
+        && (Heightmap.FindBiome(pos) & piece.m_onlyInBiome) == 0) return false;
       return !(piece.m_noInWater && Floating.IsUnderWater(pos, ref volume))
         && ClimateFits(plant, heightmap, pos) && HaveGrowSpace(plant, pos, maxGrowRadius, ignore);
     }
@@ -355,16 +355,16 @@ namespace Sproti
       for (int i = 0; i < count; i++)
       {
         Collider collider = s_hits[i];
-        if ((bool)ignore && collider.transform.IsChildOf(ignore)) continue;
+        if (ignore && collider.transform.IsChildOf(ignore)) continue;
         Plant other = collider.GetComponent<Plant>();
         if (!other || other.GetStatus() == Plant.Status.Healthy) return false;
       }
-      float reach = (bool)ignore ? maxGrowRadius + ColliderReach : TreeSpacing.SearchRadius(plant, maxGrowRadius);
+      float reach = ignore ? maxGrowRadius + ColliderReach : TreeSpacing.SearchRadius(plant, maxGrowRadius);
       count = Overlap(pos, reach);
       for (int i = 0; i < count; i++)
       {
         Collider collider = s_hits[i];
-        if ((bool)ignore && collider.transform.IsChildOf(ignore)) continue;
+        if (ignore && collider.transform.IsChildOf(ignore)) continue;
         Plant other = collider.GetComponent<Plant>();
         float minDistance = other && !ignore ? TreeSpacing.Distance(plant, other)
           : other ? other.m_growRadius + ColliderReach : 0f;

@@ -52,7 +52,7 @@ namespace Sproti
         [HarmonyPatch]
         private static class MirrorOnChange
         {
-            private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+            private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
             {
                 yield return AccessTools.Method(typeof(Player), nameof(Player.AddKnownPiece));
                 yield return AccessTools.Method(typeof(Player), nameof(Player.UpdateAvailablePiecesList));

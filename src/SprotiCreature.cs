@@ -26,7 +26,7 @@ internal static class SprotiCreature
         foreach (var type in new System.Type[] { typeof(Tameable), typeof(Procreation) })
         {
             var component = prefab.GetComponent(type);
-            if ((bool)component) Object.DestroyImmediate(component);
+            if (component) Object.DestroyImmediate(component);
         }
         ai.m_randomMoveRange = 3f;
         ai.m_canBeAlerted = true;

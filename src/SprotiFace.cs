@@ -67,7 +67,7 @@ internal class SprotiFace
     {
         if (m_current == expression) return;
         m_current = expression;
-        if ((bool)m_puppet)
+        if (m_puppet)
         {
             var i = System.Array.IndexOf(All, expression);
             m_puppet.ArmLift = ArmLifts[i];

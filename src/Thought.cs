@@ -200,9 +200,9 @@ namespace Sproti
       var icon = (words || (thought == None)) ? null :
           (thought == Home) ? HomeSprite() : ItemSprite(prefab);
       m_icon.sprite = icon;
-      m_icon.gameObject.SetActive((bool)icon);
-      m_arrow.gameObject.SetActive((bool)icon && (planting || harvesting));  // plant down, harvest up
-      if ((bool)icon && (planting || harvesting))
+      m_icon.gameObject.SetActive(icon);
+      m_arrow.gameObject.SetActive(icon && (planting || harvesting));  // plant down, harvest up
+      if (icon && (planting || harvesting))
       {
         m_arrow.sprite = ActionArrow(planting);
         m_arrowHalo.sprite = Halo(m_arrow.sprite);

@@ -498,7 +498,7 @@ internal class FreedSproti : MonoBehaviour, Hoverable, Interactable {
 
     [HarmonyPatch(typeof(Destructible), nameof(Destructible.Destroy))]
     private static class NestDestroyed {
-        private static void Prefix(Destructible __instance, HitData? hit) {
+        private static void Prefix(Destructible __instance, HitData hit) {
             if (hit == null || hit.GetAttacker() is not Player player || Utils.GetPrefabName(__instance.gameObject) != NestPrefab) {
                 return;
             }

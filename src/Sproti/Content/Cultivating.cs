@@ -139,8 +139,8 @@ namespace Sproti
 		{
 			int cx = Mathf.RoundToInt(center.x);
 			int cz = Mathf.RoundToInt(center.z);
-			int x = cx + Mathf.RoundToInt((stand.x - cx) / (float)SpotStep) * SpotStep;
-			int z = cz + Mathf.RoundToInt((stand.z - cz) / (float)SpotStep) * SpotStep;
+			int x = cx + Mathf.RoundToInt((stand.x - cx) / SpotStep) * SpotStep;
+			int z = cz + Mathf.RoundToInt((stand.z - cz) / SpotStep) * SpotStep;
 			Vector3 spot = new Vector3(x, 0f, z);
 			spot.y = ZoneSystem.instance.GetGroundHeight(spot);
 			return spot;
