@@ -53,7 +53,7 @@ internal class TreeChest : MonoBehaviour
     {
         foreach (TreeChest chest in Instances)
         {
-            if (chest.m_kind == kind && Utils.DistanceXZ(chest.transform.position, position) <= 0.3f)
+            if (chest.m_kind == kind && Utils.DistanceXZ(chest.transform.position, position) <= SprotiTree.AnchorTolerance)
             {
                 return chest;
             }

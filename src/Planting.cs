@@ -122,7 +122,7 @@ namespace Sproti
         if (amount <= 0) continue;
         List<Candidate> candidates = sapling ? (treeCandidates ??= NurseryGrid(tree, nursery)) : (cropCandidates ??= Grid(tree));
         Vector3 areaCenter = sapling ? nursery.Center : tree.transform.position;
-        float areaRadius = sapling ? 15f : tree.Radius;
+        float areaRadius = sapling ? TreeNursery.Radius : tree.Radius;
         var spots = new List<Vector3>();
         IEnumerator find = FindSpots(tree, piece, maxGrowRadius, amount, blocked, creator, candidates,
           areaCenter, areaRadius, zonesReady, spots);
@@ -175,7 +175,7 @@ namespace Sproti
     private static List<Candidate> NurseryGrid(SprotiTree tree, TreeNursery nursery)
     {
       var candidates = new List<Candidate>();
-      int cells = Mathf.FloorToInt(30f);
+      int cells = Mathf.FloorToInt(TreeNursery.Radius / GridStep);
       Vector3 center = nursery.Center;
       for (int dx = -cells; dx <= cells; dx++)
         for (int dz = -cells; dz <= cells; dz++)

@@ -87,13 +87,13 @@ internal class SprotiAI : BaseAI
             OwnerRemoval.Register(m_nview, Remove);
             SprotiTree.Unloaded += OnTreeUnloaded;
             // the first check comes early, the tree may not be loaded yet
-            ScheduleOrphanCheck(5f);
+            ScheduleOrphanCheck(OrphanCheckDelay);
             // the hit reaches him only once, not once for his body and once for his child
             m_nview.Unregister("RPC_Damage");
             m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
         }
         // the Rig, not the root, so the plinth is never hidden
-        m_fade = new SprotiFade(transform.Find("Visual/Rig"), 1.5f);
+        m_fade = new SprotiFade(transform.Find("Visual/Rig"), SprotiFade.Duration);
         m_face = new SprotiFace(transform.Find("Visual/Rig"));
         m_puppet = transform.Find("Visual/Rig").GetComponent<SprotiPuppet>();
         m_constraints = m_character.m_body.constraints;
@@ -430,7 +430,7 @@ internal class SprotiAI : BaseAI
     {
         StopMoving();
         LookAt(m_spot);
-        if (m_stateTime < 0.5f) { return; }
+        if (m_stateTime < CultivateTime) { return; }
         Container chest = GetChest(false);
         if (!chest || !m_tree) { Evaluate(); return; }
         chest.Load();
@@ -858,7 +858,7 @@ internal class SprotiAI : BaseAI
             if (m_fadeStarted)
             {
                 // the poof is where he was last seen outside
-                NetSound.Play("sfx_pickable_pick", inside ? m_outsidePosition : transform.position, true, 1f, 2f);
+                NetSound.Play(NetSound.Pop, inside ? m_outsidePosition : transform.position, true, 1f, NetSound.PopPitch);
             }
         }
         if (!inside) { m_outsidePosition = transform.position; }

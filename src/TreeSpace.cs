@@ -75,10 +75,10 @@ namespace Sproti
 
             return SprotiTree.Instances.Any(tree =>
                     tree.IsValid && tree.GetComponent<Piece>().GetCreator() != builder &&
-                    Utils.DistanceXZ(tree.transform.position, position) < 12f + radius) ||
+                    Utils.DistanceXZ(tree.transform.position, position) < SprotiTree.PerkRadius + radius) ||
                 NurseryMarker.All.Any(marker =>
                     marker.Creator != builder &&
-                    Utils.DistanceXZ(marker.transform.position, position) < 15f + radius);
+                    Utils.DistanceXZ(marker.transform.position, position) < TreeNursery.Radius + radius);
         }
 
         private static string Problem(Player player, Vector3 position)
@@ -87,7 +87,7 @@ namespace Sproti
             {
                 return "$msg_sproti_needs_room";
             }
-            return NearForeignArea(player, position, 12f) ? "$msg_sproti_foreign_area" : null;
+            return NearForeignArea(player, position, SprotiTree.PerkRadius) ? "$msg_sproti_foreign_area" : null;
         }
 
         /// <summary>

@@ -137,8 +137,8 @@ internal class FreedSproti : MonoBehaviour, Hoverable, Interactable {
 
         CapsuleCollider collider = prefab.AddComponent<CapsuleCollider>();
         collider.radius = SpotRadius;
-        collider.height = 1.11216f;
-        collider.center = new Vector3(0, 0.55608f, 0);
+        collider.height = SprotiVisual.Height;
+        collider.center = new Vector3(0, SprotiVisual.Height * 0.5f, 0);
 
         prefab.AddComponent<FreedSproti>();
         PrefabManager.Instance.AddPrefab(new CustomPrefab(prefab, false));
@@ -483,7 +483,7 @@ internal class FreedSproti : MonoBehaviour, Hoverable, Interactable {
             spot.y = ZoneSystem.instance.GetGroundHeight(spot);
 
             Vector3 bottom = spot + Vector3.up * (SpotClearance + SpotRadius);
-            Vector3 top = spot + Vector3.up * (1.11216f - SpotRadius);
+            Vector3 top = spot + Vector3.up * (SprotiVisual.Height - SpotRadius);
             bool covered = ZoneSystem.instance.GetSolidHeight(spot, out float height, SpotSearchHeight) && height > spot.y + SpotClearance;
             bool underwater = spot.y < ZoneSystem.instance.m_waterLevel;
             if (!covered && !underwater && !Physics.CheckCapsule(bottom, top, SpotRadius, SpotMask)) {

@@ -178,7 +178,7 @@ internal static class NurseryLimit
 			}
 			(prefab == treeId ? trees : markers).Add(zdo.GetPosition());
 		}
-		bool active = markers.Exists(marker => trees.Exists(tree => Utils.DistanceXZ(marker, tree) <= 32f));
+		bool active = markers.Exists(marker => trees.Exists(tree => Utils.DistanceXZ(marker, tree) <= TreeNursery.MaxDistance));
 		int flags = (trees.Count > 0 ? TreeFlag : 0) | (markers.Count > 0 ? NurseryFlag : 0) | (active ? ActiveFlag : 0);
 		ZRoutedRpc.instance.InvokeRoutedRPC(sender, AnswerName, creator, flags);
 	}

@@ -15,7 +15,7 @@ internal class NurseryMarker : MonoBehaviour, Interactable, Hoverable
 	private int m_homeVersion = -1;
 	private SprotiTree m_home;
 
-	internal bool Alive => m_nview && m_nview.IsValid() && m_nview.GetZDO().GetFloat(ZDOVars.s_health, 1000f) > 0f;
+	internal bool Alive => m_nview && m_nview.IsValid() && m_nview.GetZDO().GetFloat(ZDOVars.s_health, TreeNursery.Health) > 0f;
 
 	internal long Creator => m_piece.GetCreator();
 
@@ -38,7 +38,7 @@ internal class NurseryMarker : MonoBehaviour, Interactable, Hoverable
 
 	private static T NearestInRange<T>(IEnumerable<T> candidates, Vector3 position) where T : Component =>
 		candidates.Select(c => (c, distance: Utils.DistanceXZ(c.transform.position, position)))
-			.Where(c => c.distance <= 32f).OrderBy(c => c.distance).Select(c => c.c).FirstOrDefault();
+			.Where(c => c.distance <= TreeNursery.MaxDistance).OrderBy(c => c.distance).Select(c => c.c).FirstOrDefault();
 
 	internal static NurseryMarker FindFor(SprotiTree home) => home && home.IsValid ? NearestInRange(All.Where(marker => marker.Creator == Builder(home)), home.transform.position) : null;
 
@@ -105,7 +105,7 @@ internal class NurseryMarker : MonoBehaviour, Interactable, Hoverable
 		SprotiTree home = Home;
 		if (home)
 		{
-			text += TreePerks.HoverLines(home.Perks & 2);
+			text += TreePerks.HoverLines(home.Perks & (int)TreePerks.Perk.Regrowth);
 			text += "\n[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] $sproti_show_radius";
 		}
 		else
