@@ -516,7 +516,7 @@ internal class TreeNursery : MonoBehaviour
             UnityEngine.Object.DestroyImmediate(effect.gameObject);
         }
         SprotiHouse.AttachNursery(prefab);
-        Transform solid = prefab.transform.Find("Sproti_Nursery/Vanilla_stubbe");
+        Transform solid = prefab.transform.Find(SprotiHouse.NurseryStumpPath);
         foreach (MeshFilter renderer in solid ? solid.GetComponentsInChildren<MeshFilter>() : new MeshFilter[0])
         {
             renderer.gameObject.AddComponent<MeshCollider>().sharedMesh = renderer.sharedMesh;

@@ -56,7 +56,7 @@ internal class SprotiAI : BaseAI
     private Vector3? m_alarmFrom;      // where the danger comes from, the sproti faces it before he fades
     private bool m_removing;           // the tree is gone, the sproti fades away and despawns
     private readonly List<KeyValuePair<Vector3, float>> m_blocked = new();
-    private readonly SprotiMap m_map = new("Sproti.map_icon.png", true);
+    private readonly SprotiMap m_map = new(SprotiMap.SprotiIcon, true);
     private ZDOID m_lookAt = ZDOID.None; // who he faces, local and remembered against redundant ZDO sets
     private static readonly KeyValuePair<int, int> LookAtKey = ZDO.GetHashZDOID("sproti_look_at");
     private Container m_waitChest;     // the chest he is waiting for

@@ -11,7 +11,7 @@ internal class NurseryMarker : MonoBehaviour, Interactable, Hoverable
 	private ZNetView m_nview;
 	private Piece m_piece;
 	private CircleProjector[] m_circles;
-	private readonly SprotiMap m_map = new("Sproti.map_icon_nursery.png", false);
+	private readonly SprotiMap m_map = new(SprotiMap.NurseryIcon, false);
 	private int m_homeVersion = -1;
 	private SprotiTree m_home;
 

@@ -30,7 +30,7 @@ namespace Sproti
         private const float UseDistanceMargin = 1.5f; // +Use click range
         private const float Health = 2000f;
         private const float ThoughtHeight = 0.1f; // Thought slot above the fenced ground's surface
-        private readonly SprotiMap m_map = new SprotiMap("Sproti.map_icon_tree.png", false);
+        private readonly SprotiMap m_map = new SprotiMap(SprotiMap.TreeIcon, false);
 
         internal static event Action Unloaded;
 
@@ -306,9 +306,9 @@ namespace Sproti
             HomesVersion++;
             m_piece = GetComponent<Piece>();
             m_markers = GetComponentsInChildren<CircleProjector>(true).Select(marker => marker.gameObject).ToArray();
-            m_lanternLight = transform.Find("Sproti_House/Vanilla_piece_dvergr_lantern/Sproti_LanternLightOn")?.gameObject;
-            m_cultivator = transform.Find("Sproti_House/Vanilla_Cultivator")?.gameObject;
-            var thoughtBase = transform.Find("Sproti_House/Sproti_Thought");
+            m_lanternLight = transform.Find(SprotiHouse.LanternLightPath)?.gameObject;
+            m_cultivator = transform.Find(SprotiHouse.CultivatorPath)?.gameObject;
+            var thoughtBase = transform.Find(SprotiHouse.ThoughtPath);
             m_thought = thoughtBase ? SprotiThought.Add(thoughtBase, ThoughtHeight) : null;
             m_station = GetComponent<CraftingStation>();
             m_shownPerks = Perks;
