@@ -517,9 +517,9 @@ internal class TreeNursery : MonoBehaviour
         }
         SprotiHouse.AttachNursery(prefab);
         Transform solid = prefab.transform.Find(SprotiHouse.NurseryStumpPath);
-        foreach (MeshFilter renderer in solid ? solid.GetComponentsInChildren<MeshFilter>() : new MeshFilter[0])
+        foreach (MeshFilter filter in solid ? solid.GetComponentsInChildren<MeshFilter>() : new MeshFilter[0])
         {
-            renderer.gameObject.AddComponent<MeshCollider>().sharedMesh = renderer.sharedMesh;
+            filter.gameObject.AddComponent<MeshCollider>().sharedMesh = filter.sharedMesh;
         }
         WearNTear wnt = prefab.GetComponent<WearNTear>();
         wnt.m_broken = wnt.m_new = wnt.m_worn = null;

@@ -898,7 +898,7 @@ internal class SprotiAI : BaseAI
             m_dangerTimer = 0f;
             return false;
         }
-        // a freshly placed sproti starts invisible inside his sproti tower
+        // a freshly placed sproti starts invisible inside his tree
         if (m_state == State.None)
         {
             m_alerted = m_nview.GetZDO().GetBool(ZDOVars.s_alert, false);

@@ -10,7 +10,7 @@ internal class SprotiGlow : MonoBehaviour
     private const float BodyEmission = 0.15f;
 
     /// The night emission of the face materials.
-    private const float EyeScale = 2f;
+    private const float FaceEmission = 2f;
 
     /// Reach of the lantern glow, in metres.
     private const float Range = 4f;
@@ -88,7 +88,7 @@ internal class SprotiGlow : MonoBehaviour
         m_light.intensity = Mathf.Lerp(DayIntensity, NightIntensity, s_night) * Alpha;
     }
 
-    /// <summary>Drives all lit squirrels from one place, once per frame.</summary>
+    /// <summary>Drives the glow of every Sproti from one place, once per frame.</summary>
     private static void UpdateNight()
     {
         if (s_frame == Time.frameCount) return;
@@ -97,7 +97,7 @@ internal class SprotiGlow : MonoBehaviour
         s_night = s_night < 0f ? target : Mathf.MoveTowards(s_night, target, Time.deltaTime / Transition);
         var emission = GlowColor * (BodyEmission * s_night);
         foreach (var material in s_bodyMaterials) material.SetColor("_EmissionColor", emission);
-        var face = GlowColor * (EyeScale * s_night);
+        var face = GlowColor * (FaceEmission * s_night);
         foreach (var material in s_faceMaterials) material.SetColor("_EmissionColor", face);
     }
 }

@@ -220,8 +220,8 @@ namespace Sproti
       color.a = m_icon.color.a;
       m_icon.color = color;
       m_halo.sprite = Halo(icon);
-      var icenterModel = (icon.textureRectOffset + (icon.textureRect.size / 2f) - icon.pivot) / icon.pixelsPerUnit;
-      m_halo.transform.localPosition = new Vector3(icenterModel.x, icenterModel.y, 0.01f);
+      var iconCentre = (icon.textureRectOffset + (icon.textureRect.size / 2f) - icon.pivot) / icon.pixelsPerUnit;
+      m_halo.transform.localPosition = new Vector3(iconCentre.x, iconCentre.y, 0.01f);
     }
 
     /**

@@ -147,9 +147,9 @@ namespace Sproti
             foreach (var t in look.GetComponentsInChildren<Transform>(true))
                 t.gameObject.layer = chest.layer;
 
-            var containerOfChest = chest.GetComponent<Container>();
-            containerOfChest.m_open = chestLook.open == null ? null : look.transform.Find(chestLook.open)?.gameObject;
-            containerOfChest.m_closed = chestLook.closed == null ? null : look.transform.Find(chestLook.closed)?.gameObject;
+            var container = chest.GetComponent<Container>();
+            container.m_open = chestLook.open == null ? null : look.transform.Find(chestLook.open)?.gameObject;
+            container.m_closed = chestLook.closed == null ? null : look.transform.Find(chestLook.closed)?.gameObject;
         }
 
         /// <summary>Attaches the nursery prefab with its vanilla parts under the nursery marker.</summary>

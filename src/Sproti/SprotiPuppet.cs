@@ -20,7 +20,7 @@ namespace Sproti
         public const float BodyBottom = 0.138f;
         private const float Landing = 0.68f;
         private const float AirSpeed = 1.1904762f;
-        // Per-hop pitch jitter, hashed from the hop's layer number.
+        // Per-hop pitch jitter, hashed from the hop's number.
         private const float PitchVariation = 1f;
         private const float BlendSpeed = 6f;
         private const float ArmPoseSpeed = 240f;
@@ -221,15 +221,15 @@ namespace Sproti
             }
             m_idlePhase += dt;
 
-            int layer = Mathf.FloorToInt(m_hopPhase);
-            float f = m_hopPhase - layer;
+            int hopNumber = Mathf.FloorToInt(m_hopPhase);
+            float f = m_hopPhase - hopNumber;
             float covered = Covered(f);
-            float direction = (layer & 1) == 0 ? PitchVariation : -PitchVariation;
-            float variation = (Mathf.Repeat(Mathf.Sin(layer * 12.9898f) * 43758.5453f, 1f) * 2f - 1f) *
+            float direction = (hopNumber & 1) == 0 ? 1f : -1f;
+            float variation = (Mathf.Repeat(Mathf.Sin(hopNumber * 12.9898f) * 43758.5453f, 1f) * 2f - 1f) *
                 PitchVariation * Mathf.Sin(Mathf.PI * f);
             float idle = Mathf.Sin(m_idlePhase * 2f) * 0.01f;
-            float mph = m_speed / HopsPerSecond;
-            float forwards = (covered - f - ForwardCentre) * mph * m_hop;
+            float hopLength = m_speed / HopsPerSecond;
+            float forwards = (covered - f - ForwardCentre) * hopLength * m_hop;
 
             Vector3 carry = m_direction * forwards;
             carry += Vector3.up * (forwards * m_slope + m_groundY - m_root.position.y);
@@ -258,18 +258,18 @@ namespace Sproti
 
             m_leafTilt = Mathf.MoveTowards(m_leafTilt, LeafTilt, ArmPoseSpeed * dt);
             m_leafRoll = Mathf.MoveTowards(m_leafRoll, LeafRoll, ArmPoseSpeed * dt);
-            float leafRoll = m_leafTilt + Mathf.Sin(m_idlePhase * 2.3f) * 10f * (1f - m_move) +
+            float leafTilt = m_leafTilt + Mathf.Sin(m_idlePhase * 2.3f) * 10f * (1f - m_move) +
                 LeafX.At(f) * m_hop;
-            float leafX = m_leafRoll + Mathf.Sin(m_idlePhase * 1.9f) * 8f * (1f - m_move) +
+            float leafRoll = m_leafRoll + Mathf.Sin(m_idlePhase * 1.9f) * 8f * (1f - m_move) +
                 LeafZ.At(f) * m_hop;
 
             // Scared: the leaf folds out and trembles, and the twig trembles with it.
             m_scare = Mathf.MoveTowards(m_scare, Scared ? 1f : 0f, ScareSpeed * dt);
             float tremble = Mathf.Sin(m_idlePhase * TrembleFrequency * 2f * Mathf.PI);
             float tremble2 = Mathf.Sin(m_idlePhase * TrembleFrequency * 1.37f * 2f * Mathf.PI);
-            leafRoll = Mathf.Lerp(leafRoll, LeafTremble * tremble2, m_scare);
-            leafX = Mathf.Lerp(leafX, ScaredLeafAngle + LeafTremble * tremble, m_scare);
-            SetLocalEuler(m_leaf, leafRoll, 0f, leafX);
+            leafTilt = Mathf.Lerp(leafTilt, LeafTremble * tremble2, m_scare);
+            leafRoll = Mathf.Lerp(leafRoll, ScaredLeafAngle + LeafTremble * tremble, m_scare);
+            SetLocalEuler(m_leaf, leafTilt, 0f, leafRoll);
             SetLocalEuler(m_twig, TwigTremble * tremble2 * m_scare, 0f, TwigTremble * tremble * m_scare);
         }
 

@@ -279,8 +279,8 @@ namespace Sproti
         public SprotiAI GetSproti()
         {
             var id = SprotiId;
-            var sroot = id.IsNone() ? null : ZNetScene.instance.FindInstance(id);
-            return sroot ? sroot.GetComponent<SprotiAI>() : null;
+            var instance = id.IsNone() ? null : ZNetScene.instance.FindInstance(id);
+            return instance ? instance.GetComponent<SprotiAI>() : null;
         }
 
         public Container GetInput() => GetChest(TreeChest.Kind.Input);
@@ -398,11 +398,11 @@ namespace Sproti
             m_map.Update(IsValid && Sproti.MapHomes.Value ? m_piece : null, transform.position);
             bool show = MarkersVisible;
             foreach (var marker in m_markers) SetActive(marker, show);
-            var sid = SprotiId;
-            var sdoc = sid.IsNone() ? null : ZDOMan.instance.GetZDO(sid);
-            SetActive(m_cultivator, sdoc == null || SprotiAI.IsInsideTree(sdoc));
+            var sprotiId = SprotiId;
+            var sprotiZdo = sprotiId.IsNone() ? null : ZDOMan.instance.GetZDO(sprotiId);
+            SetActive(m_cultivator, sprotiZdo == null || SprotiAI.IsInsideTree(sprotiZdo));
             SetActive(m_lanternLight, EnvMan.IsNight());
-            m_thought?.Show(sdoc != null && Sproti.HouseStatus.Value ? SprotiAI.GetThought(sdoc) : "");
+            m_thought?.Show(sprotiZdo != null && Sproti.HouseStatus.Value ? SprotiAI.GetThought(sprotiZdo) : "");
 
             // Improvements can unlock a perk while the station tab is open.
             int perks = Perks;
@@ -434,7 +434,7 @@ namespace Sproti
             foreach (var chest in new[] { GetInput(), GetOutput() })
                 if (chest) chest.GetComponent<TreeChest>().RequestRemove();
 
-            // Sproti leaves with her home.
+            // Sproti leaves with his home.
             var sproti = GetSproti();
             if (sproti) sproti.RequestRemove();
             FreedSproti.TreeRemoved(this);
