@@ -20,8 +20,6 @@ internal class SprotiAI : BaseAI
         Going, Reached, Failed    // Going: keep heading there, Reached: at the point, Failed: no way or stuck
     }
 
-    public SprotiAI() { }
-
     [HarmonyPatch(typeof(BaseAI), nameof(IsEnemy), typeof(Character))]
     private static class EnemyFilter
     {
@@ -177,7 +175,7 @@ internal class SprotiAI : BaseAI
             ScheduleOrphanCheck(OrphanCheckInterval);
             return;
         }
-        Sproti.Log.LogInfo($"sproti has no tree, removing it");
+        Sproti.Log.LogInfo("sproti has no tree, removing it");
         Remove();
     }
 
@@ -406,7 +404,7 @@ internal class SprotiAI : BaseAI
             if (!m_idleLogged)
             {
                 m_idleLogged = true;
-                Sproti.Log.LogDebug($"sproti finds no work");
+                Sproti.Log.LogDebug("sproti finds no work");
             }
             // nothing to do, he stays in the tree or goes back to it
             SetState(IsInside ? State.Inside : State.Returning);
@@ -436,7 +434,7 @@ internal class SprotiAI : BaseAI
         chest.Load();
         if (Cultivating.FindCultivator(chest.GetInventory()) == null)
         {
-            Sproti.Log.LogDebug($"sproti stops cultivating: cultivator taken");
+            Sproti.Log.LogDebug("sproti stops cultivating: cultivator taken");
             Evaluate();
             return;
         }
@@ -947,7 +945,7 @@ internal class SprotiAI : BaseAI
                     if (ChestOpened(dt))
                     {
                         // someone opened one of his chests, he steps out to watch
-                        Sproti.Log.LogDebug($"sproti sees his chest opened, watches");
+                        Sproti.Log.LogDebug("sproti sees his chest opened, watches");
                         LeaveTree();
                         m_fadeTimer = 0f;
                         SetState(State.Watching);
@@ -1087,7 +1085,7 @@ internal class SprotiAI : BaseAI
                     Container chest = GetChest(false);
                     if (m_resumePlanting && chest && m_tree && Planting.IsFront(chest, m_piece))
                     {
-                        Sproti.Log.LogDebug($"sproti goes on planting");
+                        Sproti.Log.LogDebug("sproti goes on planting");
                         m_resumePlanting = false;
                         SetState(State.Planting);
                     }
@@ -1098,7 +1096,7 @@ internal class SprotiAI : BaseAI
                 }
                 else if (!m_waitChest || m_stateTime >= ChestWaitTime)
                 {
-                    Sproti.Log.LogDebug($"sproti stops waiting for the chest, goes home");
+                    Sproti.Log.LogDebug("sproti stops waiting for the chest, goes home");
                     SetState(State.Returning);
                 }
                 break;
@@ -1150,14 +1148,14 @@ internal class SprotiAI : BaseAI
         m_dangerTimer += dt;
         if (m_dangerTimer > TimeToSafe)
         {
-            Sproti.Log.LogDebug($"sproti feels safe again");
+            Sproti.Log.LogDebug("sproti feels safe again");
             SetAlerted(false);
             m_evaluateAt = 0d;
         }
         else if (m_state != State.Inside && m_state != State.Startled && !(m_state == State.Searching && IsInside))
         {
             // outside he vanishes into the tree, a search from inside stops on its own
-            Sproti.Log.LogDebug($"sproti is alarmed, vanishes into the tree");
+            Sproti.Log.LogDebug("sproti is alarmed, vanishes into the tree");
             StopMoving();
             m_fadeTimer = 0f;
             SetState(State.Startled);
